@@ -305,7 +305,7 @@ public class CalendarPoller : IDisposable
                 $"Calendar sync · {totalEvents} events · {status}"
                 + (changed ? "" : " (heartbeat)")
                 + (described.Length > 0 ? "\nEvents: " + described : ""),
-                failures.Count == 0 ? Severity.Info : Severity.Warning);
+                failures.Count == 0 ? Severity.Info : Severity.Warn);
         }
 
         return totalEvents;
@@ -321,7 +321,7 @@ public class CalendarPoller : IDisposable
 
         ActivityLog.Write("calendar.bay_filter",
             $"Shared calendar · {matched} booking(s) for \"{_config.MyBayTitleName}\" · {other} for other bays",
-            matched == 0 && other > 0 ? Severity.Warning : Severity.Info);
+            matched == 0 && other > 0 ? Severity.Warn : Severity.Info);
     }
 
     private void SaveSyncStatus(string status, int? eventCount = null)

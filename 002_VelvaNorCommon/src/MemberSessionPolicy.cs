@@ -14,7 +14,7 @@ public sealed record MemberTimeOption(int Minutes, DateTime EndUtc, bool UntilNe
 /// Whether a member who hasn't finished can pick a different end time, based on when
 /// their next esports booking starts — without eating into it.
 /// </summary>
-public static class MemberSessionPolicy
+public static partial class MemberSessionPolicy
 {
     /// <summary>Member-selectable time is offered in steps of this size.</summary>
     public const int StepMinutes = 30;

@@ -1,0 +1,41 @@
+using System.Diagnostics;
+
+namespace VelvaNor.Common;
+
+/// <summary>
+/// Holds a handle on one running process so its exit code can still be read after it is
+/// gone. It must be opened while the process is alive; a probe outlives its process.
+/// </summary>
+public sealed class ProcessExitProbe : IDisposable
+{
+    private readonly Process? _process;
+
+    private ProcessExitProbe(Process? process) { _process = process; }
+
+    /// <summary>A probe on process <paramref name="pid"/>; one that could not be opened reports an unknown exit.</summary>
+    public static ProcessExitProbe Open(int pid)
+    {
+        try { return new ProcessExitProbe(Process.GetProcessById(pid)); }
+        catch { return new ProcessExitProbe(null); }
+    }
+
+    /// <summary>The exit code once the process has exited; null while it runs or when it cannot be read.</summary>
+    public int? ExitCode
+    {
+        get
+        {
+            try { return _process is not null && _process.HasExited ? _process.ExitCode : null; }
+            catch { return null; }
+        }
+    }
+
+    /// <summary>"0 (normal)", "-1073741819 (0xC0000005)", or "unknown".</summary>
+    public static string Describe(int? exitCode) => exitCode switch
+    {
+        null => "unknown",
+        0 => "0 (normal)",
+        int c => $"{c} (0x{c:X8})",
+    };
+
+    public void Dispose() => _process?.Dispose();
+}
