@@ -116,4 +116,24 @@ public class MemberRulesTests
     [InlineData("TopRight", 0, 2000, 0, 24)]
     public void Place_PutsTheBannerInsideTheArea(string position, double left, double width, double x, double y)
         => Assert.Equal((x, y), SessionWarningPolicy.Place(position, left, 0, 1920, 1080, width, 100));
+    // Seconds since the launch; appSeen null = GSPro has not answered yet.
+    [Theory]
+    [InlineData(null, 59.9, false, StandbyDecision.Wait)]
+    [InlineData(null, 60, false, StandbyDecision.Release)]
+    [InlineData(55.0, 64.9, true, StandbyDecision.Wait)]
+    [InlineData(55.0, 65, false, StandbyDecision.Release)]
+    public void Standby_HoldsAfterTheAppIsSeen_ReleasesAt60s(double? appSeen, double now, bool deviceNotReady, StandbyDecision expected)
+    {
+        DateTime? seen = appSeen is double a ? Now.AddSeconds(a) : null;
+        Assert.Equal(expected, StandbyPolicy.Decide(Now, Now.AddSeconds(now), seen, deviceNotReady));
+    }
+
+    [Theory]
+    [InlineData(true, true, false, false, true)]
+    [InlineData(false, true, false, false, false)]
+    [InlineData(true, false, false, false, false)]
+    [InlineData(true, true, true, false, false)]
+    [InlineData(true, true, false, true, false)]
+    public void SupportButton_OnlyDuringASessionWithNothingOverIt(bool enabled, bool session, bool lockScreen, bool video, bool expected)
+        => Assert.Equal(expected, SupportOverlayVisibility.ShouldShow(new AppConfig { SupportButtonEnabled = enabled }, session, lockScreen, video));
 }
