@@ -237,7 +237,7 @@ public class CustomerDatabase
         var cmd = conn.CreateCommand();
         cmd.CommandText = SelectColumns + " WHERE email = $email LIMIT 1;";
         // Trimmed and lowercased before the lookup, so only stored emails in that form can match.
-        // UpsertCustomerFromEvent stores them this way.
+        // Both upserts store them this way.
         cmd.Parameters.AddWithValue("$email", email.Trim().ToLowerInvariant());
         using var r = cmd.ExecuteReader();
         return r.Read() ? ReadCustomer(r) : null;
@@ -421,14 +421,15 @@ public class CustomerDatabase
         conn.Open();
         var cmd = conn.CreateCommand();
         // Unlike the event upsert, this overwrites every field, including with empty strings.
-        // times_arrived is clamped to zero or above.
+        // times_arrived is clamped to zero or above. The email is trimmed and lowercased, as the
+        // event upsert stores it.
         cmd.CommandText = @"
             UPDATE customers
                SET email = $email, phone = $phone, phone_normalized = $pn,
                    first_name = $first, last_name = $last,
                    notes = $notes, times_arrived = $visits, is_member = $member
              WHERE id = $id;";
-        cmd.Parameters.AddWithValue("$email", c.Email ?? "");
+        cmd.Parameters.AddWithValue("$email", (c.Email ?? "").Trim().ToLowerInvariant());
         cmd.Parameters.AddWithValue("$phone", c.Phone ?? "");
         cmd.Parameters.AddWithValue("$pn", PhoneHelper.Normalize(c.Phone));
         cmd.Parameters.AddWithValue("$first", c.FirstName ?? "");
