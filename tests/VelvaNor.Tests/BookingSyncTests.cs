@@ -161,8 +161,8 @@ public class BookingSyncTests : IDisposable
         await poller.PollOnceAsync();
 
         Assert.StartsWith("error: all calendars failed — missing@calendar.test: ", AppConfig.Load().CalendarLastSyncStatus);
-        ActivityLogEntry logged = ActivityLog.ReadRecent(1).Single();
-        Assert.Equal(("calendar.sync", Severity.Warn), (logged.EventType, logged.Severity));
+        ActivityLogEntry logged = ActivityLog.ReadRecent(5).First(e => e.EventType == "calendar.sync");
+        Assert.Equal(Severity.Warn, logged.Severity);
         Assert.Contains("missing@calendar.test", logged.Message);
     }
 
