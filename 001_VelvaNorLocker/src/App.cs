@@ -87,7 +87,7 @@ namespace VelvaNor.Locker
                 bool runningAfter = SessionAppLauncher.IsSessionAppRunning();
                 Console.WriteLine($"[test-launch] finished in {sw.Elapsed.TotalSeconds:0.0}s — simulator running: {runningAfter}");
                 // Exit code is 0 on success and 3 on failure. The other test modes use the same
-                // codes.
+                // codes, except --test-watchdog (0 pass, 1 fail, 2 could not start).
                 Shutdown(runningAfter ? 0 : 3);
                 return;
             }

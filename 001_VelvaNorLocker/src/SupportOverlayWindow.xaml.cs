@@ -27,6 +27,8 @@ public partial class SupportOverlayWindow : Window
     /// only one action runs at a time.
     /// </summary>
     private bool _busy;
+    /// <summary>The entry whose question is on the panel, waiting for PanelConfirm.</summary>
+    private SupportMenuItem? _pending;
 
     private const int GwlExStyle = -20;
     private const int WsExNoActivate = 0x08000000;
@@ -202,9 +204,31 @@ public partial class SupportOverlayWindow : Window
         PillRoot.Visibility = Visibility.Visible;
         MenuRoot.Visibility = Visibility.Collapsed;
         PanelRoot.Visibility = Visibility.Collapsed;
+        _pending = null;
         Opacity = IdleOpacity;
         UpdatePillForBusy();
         PositionOnScreen();
+    }
+
+    /// <summary>Preview helper: the collapsed pill, without Show.</summary>
+    internal void PreviewPill() => ShowCollapsed();
+
+    /// <summary>Preview helper: the open menu at full opacity, as a tap on the pill leaves it.</summary>
+    internal void PreviewMenu()
+    {
+        ShowCollapsed();
+        Opacity = 1.0;
+        PillRoot.Visibility = Visibility.Collapsed;
+        MenuRoot.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>Preview helper: the help panel with the pill hidden, as Show Help leaves it.</summary>
+    internal void PreviewHelp()
+    {
+        ShowCollapsed();
+        Opacity = 1.0;
+        PillRoot.Visibility = Visibility.Collapsed;
+        ShowHelpPanel();
     }
 
     // Fade the translucent pill to full on hover so it's easy to hit; back on leave.
@@ -238,7 +262,7 @@ public partial class SupportOverlayWindow : Window
         ShowCollapsed();
     }
 
-    private async void MenuItem_Click(object sender, RoutedEventArgs e)
+    private void MenuItem_Click(object sender, RoutedEventArgs e)
     {
         if (_busy)
         {
@@ -260,6 +284,20 @@ public partial class SupportOverlayWindow : Window
             return;
         }
 
+        // Every other entry acts only on a deliberate second tap: its question first, then
+        // PanelConfirm runs it.
+        _pending = item;
+        PanelRoot.Visibility = Visibility.Visible;
+        PanelText.Text = string.IsNullOrWhiteSpace(item.ConfirmText) ? SupportActionCatalog.DefaultConfirm(item.Action) : item.ConfirmText;
+        PanelButtons.Visibility = Visibility.Visible;
+        PanelCancel.Visibility = Visibility.Visible;
+        PanelConfirm.Visibility = Visibility.Visible;
+        PanelConfirm.Content = "Yes";
+        PositionOnScreen();
+    }
+
+    private async Task RunAsync(SupportMenuItem item)
+    {
         _busy = true;
         PanelRoot.Visibility = Visibility.Visible;
         PanelText.Text = "Working on it…";
@@ -290,9 +328,7 @@ public partial class SupportOverlayWindow : Window
             _busy = false;
         }
 
-        PanelText.Text = result.Ok
-            ? (string.IsNullOrWhiteSpace(item.ConfirmText) ? SupportActionCatalog.DefaultDone(item.Action) : item.ConfirmText)
-            : result.Message;
+        PanelText.Text = result.Ok ? SupportActionCatalog.DefaultDone(item.Action) : result.Message;
         PanelRoot.Visibility = Visibility.Visible;
         PanelButtons.Visibility = Visibility.Visible;
         PanelCancel.Visibility = Visibility.Collapsed;
@@ -308,8 +344,15 @@ public partial class SupportOverlayWindow : Window
         ShowCollapsed();
     }
 
-    private void PanelConfirm_Click(object sender, RoutedEventArgs e)
+    private async void PanelConfirm_Click(object sender, RoutedEventArgs e)
     {
+        // Confirms the question on the panel; otherwise it is the Close of a result.
+        if (_pending is { } item)
+        {
+            _pending = null;
+            await RunAsync(item);
+            return;
+        }
         ShowCollapsed();
     }
 

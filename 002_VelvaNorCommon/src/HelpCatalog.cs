@@ -593,13 +593,13 @@ public static class HelpCatalog
         Add(E("support.supportButtonIdleOpacity", "Support", "See-through when not touched", "How solid the help button is when no one is touching it. Lower keeps it out of the game's way.",
             "It turns fully solid when touched.",
             "in-session-help", HelpModes.Both, terms: new[] { "support", "opacity", "transparency" }, config: new[] { "supportButtonIdleOpacity" }));
-        Add(E("support.supportMenuItems", "Support", "Help menu", "What golfers can pick from the help button, in your words. Each entry runs one fix with one tap.",
+        Add(E("support.supportMenuItems", "Support", "Help menu", "What golfers can pick from the help button, in your words. Each entry asks first, then runs one fix.",
             "The fixes on offer depend on what starts at Start: with Nothing only Show help works; GSPro only and VTrack can restart GSPro or its connector; the Uneekor options can also restart VIEW or everything. An empty menu shows one Contact Support entry.",
             "in-session-help", HelpModes.Both, terms: new[] { "support", "menu", "restart", "fix" }, config: new[] { "supportMenuItems" }));
         // There is no setting key here, so ForConfigKey never returns this entry. Only Get, Find,
         // ForPage and Search reach it.
-        Add(E("support.menuItemMessage", "Support", "Message when it's done", "What the golfer reads after the fix has finished. Leave blank for the standard message.",
-            "If the fix fails, the golfer is asked to call your help number instead, or to ask staff if no number is set.",
+        Add(E("support.menuItemMessage", "Support", "Question before it runs", "What the golfer is asked before the fix runs. Leave blank for the standard question.",
+            "When the fix has finished the golfer reads the standard done message. If the fix fails, the golfer is asked to call your help number instead, or to ask staff if no number is set.",
             "in-session-help", HelpModes.Both, terms: new[] { "support", "done", "message", "confirm" }));
         Add(E("support.supportHelpTitle", "Support", "Help and contact title", "The heading of the help and contact details at the bottom of the help menu.",
             "Show help entries open the same details.",

@@ -1,0 +1,414 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using VelvaNor.Common;
+
+namespace VelvaNor.Locker;
+
+/// <summary>
+/// The lock window: full screen, topmost and borderless, with one panel per screen
+/// (<see cref="PreviewRenderer.WindowScreens"/>). In a preview run it only lays out the
+/// screens from the config it is given: it writes nothing and starts nothing.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly Dictionary<string, FrameworkElement> _panels;
+    private AppConfig _cfg;
+    private string _screen = "";
+    private string _pin = "";
+    private string _phone = "";
+    private bool _override;
+
+    /// <summary>How long the last window's construction took, by phase, for <c>--preview --timing</c>.</summary>
+    public static string ConstructionProfile { get; private set; } = "";
+
+    /// <summary>The config this window loaded.</summary>
+    public AppConfig? CurrentConfig => _cfg;
+
+    private static bool Preview => App.PreviewScreen is not null;
+
+    public MainWindow()
+    {
+        var sw = Stopwatch.StartNew();
+        InitializeComponent();
+        long xaml = sw.ElapsedMilliseconds;
+        _panels = new()
+        {
+            ["Splash"] = SplashPanel, ["MainMenu"] = MainMenuPanel, ["PinEntry"] = PinEntryPanel,
+            ["VideoPlayer"] = VideoPlayerPanel, ["Instructions"] = InstructionsPanel, ["Idle"] = IdlePanel,
+            ["Welcome"] = WelcomePanel, ["SessionEnded"] = SessionEndedPanel, ["Standby"] = StandbyPanel,
+            ["StandbyNeedsAssistance"] = StandbyNeedsAssistancePanel, ["ActivationRequired"] = ActivationRequiredPanel,
+            ["MemberPhone"] = MemberPhonePanel, ["MemberTime"] = MemberTimePanel, ["MemberTimeBooked"] = MemberTimeBookedPanel,
+        };
+        BuildKeypad(PinKeypad, PinKey_Click);
+        BuildKeypad(PhoneKeypad, PhoneKey_Click);
+        _cfg = LoadConfig();
+        long config = sw.ElapsedMilliseconds - xaml;
+        ApplyConfig();
+        ShowScreen("ActivationRequired");
+        ConstructionProfile = $"xaml={xaml}ms config={config}ms content={sw.ElapsedMilliseconds - xaml - config}ms";
+        if (Preview) return;
+        Loaded += (_, _) => Lock();
+    }
+
+    /// <summary>The saved settings; a preview takes its own config or reads the file without writing it.</summary>
+    private static AppConfig LoadConfig()
+    {
+        if (!Preview) return AppConfig.Load();
+        // Load would save a file it migrates; the preview reads it as it is.
+        string path = AppConfig.GetConfigFilePath();
+        return App.PreviewConfig ?? (File.Exists(path) ? PreviewRenderer.LoadConfigReadOnly(path) : new AppConfig());
+    }
+
+    /// <summary>A second start with <c>--relock</c>: shows the lock screen again.</summary>
+    public void RelockRequested()
+    {
+        if (Preview) return;
+        Lock();
+    }
+
+    /// <summary>Covers the screen with the mode's first screen; ActivationRequired while the bay is not activated.</summary>
+    private void Lock()
+    {
+        if (!IsVisible) Show();
+        Activate();
+        if (!_cfg.IsActivated) ShowScreen("ActivationRequired");
+        else ShowScreen(BookingMode ? "Idle" : "Splash");
+    }
+
+    private bool BookingMode => string.Equals(_cfg.OperatingMode, "ReservationCalendar", StringComparison.OrdinalIgnoreCase);
+
+    // ---- screens ----
+
+    /// <summary>Shows one screen of the preview, with a sample booking or member where it needs one.</summary>
+    public void ShowPreviewScreen(string screen)
+    {
+        var now = DateTime.UtcNow;
+        var sample = new UpcomingEvent { AttendeeName = "Alex Morgan", StartTime = now, EndTime = now.AddHours(1) };
+        switch (screen)
+        {
+            case "PinEntry": BeginPin(adminOverride: false); break;
+            case "Instructions": ShowInstructions(); break;
+            case "Welcome": ShowWelcome(sample, sample.EndTime); break;
+            case "SessionEnded": ShowEnded(Names(sample), now.AddHours(-1), now); break;
+            case "MemberPhone": BeginPhone(); break;
+            case "MemberTime":
+                ShowMemberTime("5550101234", MemberSessionPolicy.Options(now, null,
+                    _cfg.MemberMaxSessionMinutes, _cfg.MemberMinFreeMinutes, _cfg.MemberBookingGapMinutes));
+                break;
+            case "MemberTimeBooked": ShowBooked(now.AddMinutes(20)); break;
+            default: ShowScreen(screen); break;
+        }
+    }
+
+    /// <summary>Makes one panel visible; the others collapse and lose their passing messages.</summary>
+    private void ShowScreen(string screen)
+    {
+        _screen = screen;
+        foreach (var (name, panel) in _panels)
+            panel.Visibility = name == screen ? Visibility.Visible : Visibility.Collapsed;
+        MenuMessage.Text = "";
+        WalkInToast.Visibility = Visibility.Collapsed;
+        UpdateChrome();
+    }
+
+    /// <summary>The current screen's background and the message along the bottom.</summary>
+    public void UpdateChrome()
+    {
+        var c = _cfg;
+        switch (_screen)
+        {
+            case "Splash": Backdrop(c.UseSplashBackgroundImage, c.SplashBackgroundImagePath, c.SplashBackgroundColor); break;
+            case "MainMenu": Backdrop(c.UseMenuBackgroundImage, c.MenuBackgroundImagePath, c.MenuBackgroundColor); break;
+            case "PinEntry": Backdrop(c.UsePinBackgroundImage, c.PinBackgroundImagePath, c.PinBackgroundColor); break;
+            default: Backdrop(false, "", ""); break;
+        }
+        bool message = c.ShowCustomMessage && !string.IsNullOrWhiteSpace(c.CustomMessage)
+            && _screen is "Splash" or "MainMenu" or "PinEntry" or "Idle" or "Welcome";
+        CustomMessage.Visibility = Shown(message);
+        CustomMessage.FontSize = _screen == "Splash" ? c.SplashCustomMessageFontSize : 20;
+    }
+
+    /// <summary>The settings' texts, sizes, logo and buttons on every panel, after the theme.</summary>
+    private void ApplyConfig()
+    {
+        var c = _cfg;
+        if (Application.Current is { } app) ThemeManager.ApplyTheme(app, c);
+        SetResourceReference(FontFamilyProperty, "ThemeFontFamily");
+
+        var logo = Picture(c.GetAbsoluteLogoPath());
+        foreach (var image in new[] { SplashLogo, IdleLogo, WelcomeLogo, EndedLogo })
+            image.Height = c.LockScreenLogoSize;
+        foreach (var image in new[] { SplashLogo, IdleLogo, WelcomeLogo, EndedLogo, MenuLogo, PinLogo, VideoLogo, StandbyLogo, AssistanceLogo, ActivationLogo })
+        {
+            image.Source = logo;
+            image.Visibility = Shown(logo is not null);
+        }
+
+        SplashTitle.Text = c.SplashTitle;
+        SplashTitle.FontSize = c.SplashTitleFontSize;
+        SplashSubtitle.Text = c.SplashSubtitle;
+        SplashSubtitle.FontSize = c.SplashSubtitleFontSize;
+        SplashHint.FontSize = c.SplashHintFontSize;
+        // Empty = the card colour; "Transparent" hides the box. Its opacity is the box's alone.
+        Brush box = string.Equals(c.SplashOverlayColor?.Trim(), "Transparent", StringComparison.OrdinalIgnoreCase) ? Brushes.Transparent
+            : ConfigValidation.IsHexColour(c.SplashOverlayColor) ? ThemeManager.Brush(c.SplashOverlayColor, "#FFFFFF")
+            : (Brush)FindResource("SurfaceBrush");
+        box = box.Clone();
+        box.Opacity = Math.Clamp(c.SplashTextBoxOpacity, 0, 1);
+        SplashBox.Background = box;
+
+        ReturningGolferButton.Visibility = Shown(c.ShowReturningGolferButton);
+        TutorialButton.Visibility = Shown(c.ShowTutorialButton);
+        InstructionsButton.Visibility = Shown(c.InstructionsEnabled && c.ShowInstructionsButton);
+        CustomButton1.Content = c.CustomButton1Label;
+        CustomButton1.Visibility = Shown(c.ShowCustomButton1);
+        CustomButton2.Content = c.CustomButton2Label;
+        CustomButton2.Visibility = Shown(c.ShowCustomButton2);
+        OverrideButton.Content = c.ManagerOverrideButtonText;
+        OverrideButton.Visibility = Shown(c.ShowManagerOverrideButton);
+
+        IdleEyebrow.Text = c.IdleEyebrow;
+        IdleEyebrow.Visibility = Shown(!string.IsNullOrWhiteSpace(c.IdleEyebrow));
+        Colour(IdleEyebrow, c.IdleEyebrowColor, "AccentBrush");
+        IdleTitle.Text = c.IdleTitle;
+        IdleTitle.FontSize = c.IdleTitleFontSize;
+        Colour(IdleTitle, c.IdleTitleColor, "TextPrimaryBrush");
+        IdleSubtitle.Text = c.IdleSubtitle;
+        IdleSubtitle.FontSize = c.IdleSubtitleFontSize;
+        Colour(IdleSubtitle, c.IdleSubtitleColor, "TextSecondaryBrush");
+        // With member sign-in on, the Sign In button takes the subtitle's place.
+        IdleSubtitle.Visibility = Shown(!c.MemberModeEnabled);
+        SignInButton.Content = c.MemberSignInButtonText;
+        SignInButton.Visibility = Shown(c.MemberModeEnabled);
+
+        WelcomeTitle.FontSize = c.WelcomeTitleFontSize;
+        WelcomeTime.FontSize = c.WelcomeSessionTimeFontSize;
+        StartButton.Content = c.WelcomeStartButtonText;
+        AdvancedButton.Visibility = Shown(c.AdvancedModeEnabled);
+        EndedTitle.FontSize = c.SessionEndedTitleFontSize;
+        EndedSubtitle.FontSize = c.SessionEndedSubtitleFontSize;
+        AssistanceHelp.Text = string.IsNullOrWhiteSpace(c.SupportHelpPhone)
+            ? "Please ask a member of staff." : "Call or text " + c.SupportHelpPhone;
+        CustomMessage.Text = c.CustomMessage;
+    }
+
+    /// <summary>The PIN keypad, or the admin password box for Manager Override.</summary>
+    private void BeginPin(bool adminOverride)
+    {
+        _override = adminOverride;
+        _pin = "";
+        PinDots.Text = "";
+        OverridePassword.Clear();
+        PinTitle.Text = adminOverride ? _cfg.ManagerOverrideButtonText : _cfg.PinScreenTitle;
+        PinDots.Visibility = Shown(!adminOverride);
+        PinKeypad.Visibility = Shown(!adminOverride);
+        OverridePassword.Visibility = Shown(adminOverride);
+        OverrideOk.Visibility = Shown(adminOverride);
+        PinMessage.Text = "";
+        ShowScreen("PinEntry");
+        if (adminOverride && !Preview) OverridePassword.Focus();
+    }
+
+    /// <summary>The web page or PDF the instructions screen shows.</summary>
+    private void ShowInstructions()
+    {
+        bool pdf = string.Equals(_cfg.InstructionsMode, "pdf", StringComparison.OrdinalIgnoreCase);
+        InstructionsTarget.Text = pdf ? ProgramPath(_cfg.InstructionsPdfPath) : WebAddress(_cfg.InstructionsUrl);
+        ShowScreen("Instructions");
+    }
+
+    private void ShowWelcome(UpcomingEvent booking, DateTime endUtc)
+    {
+        var (first, last) = Names(booking);
+        WelcomeTitle.Text = Fill(_cfg.WelcomeTitleTemplate, first, last, booking.StartTime, endUtc);
+        WelcomeTime.Text = Fill(_cfg.WelcomeSessionTimeTemplate, first, last, booking.StartTime, endUtc);
+        ShowScreen("Welcome");
+    }
+
+    private void ShowEnded((string First, string Last) name, DateTime startUtc, DateTime endUtc)
+    {
+        EndedTitle.Text = Fill(_cfg.SessionEndedTitleTemplate, name.First, name.Last, startUtc, endUtc);
+        EndedSubtitle.Text = Fill(_cfg.SessionEndedSubtitleTemplate, name.First, name.Last, startUtc, endUtc);
+        ShowScreen("SessionEnded");
+    }
+
+    private void BeginPhone()
+    {
+        _phone = "";
+        PhoneDigits.Text = "";
+        PhoneMessage.Text = "";
+        ShowScreen("MemberPhone");
+    }
+
+    private void ShowMemberTime(string phone, IReadOnlyList<MemberTimeOption> options)
+    {
+        MemberTimeTitle.Text = $"{MemberSessionPolicy.MaskPhone(phone)}: how long would you like to play?";
+        MemberOptions.Children.Clear();
+        foreach (var option in options)
+        {
+            var button = new Button
+            {
+                Content = MemberSessionPolicy.FormatDuration(option.Minutes),
+                Tag = option,
+                Style = (Style)FindResource("TouchButtonStyle"),
+                MinWidth = 200,
+            };
+            button.Click += MemberOption_Click;
+            MemberOptions.Children.Add(button);
+        }
+        ShowScreen("MemberTime");
+    }
+
+    private void ShowBooked(DateTime nextUtc)
+    {
+        MemberBooked.Text = _cfg.MemberBookedMessage.Replace("{nextTime}", nextUtc.ToLocalTime().ToString("t"));
+        ShowScreen("MemberTimeBooked");
+    }
+
+    // ---- taps ----
+
+    private void Splash_Tap(object sender, MouseButtonEventArgs e) => ShowScreen("MainMenu");
+
+    private void ReturningGolfer_Click(object sender, RoutedEventArgs e) => BeginPin(adminOverride: false);
+
+    private void Override_Click(object sender, RoutedEventArgs e) => BeginPin(adminOverride: true);
+
+    private void PinBack_Click(object sender, RoutedEventArgs e) => ShowScreen("MainMenu");
+
+    private void Instructions_Click(object sender, RoutedEventArgs e) => ShowInstructions();
+
+    private void SignIn_Click(object sender, RoutedEventArgs e) => BeginPhone();
+
+    private void MemberBack_Click(object sender, RoutedEventArgs e) => ShowScreen("Idle");
+
+    private void PinKey_Click(object sender, RoutedEventArgs e)
+    {
+        _pin = Typed(_pin, (string)((Button)sender).Content, 4);
+        PinDots.Text = new string('●', _pin.Length);
+    }
+
+    private void PhoneKey_Click(object sender, RoutedEventArgs e)
+    {
+        _phone = Typed(_phone, (string)((Button)sender).Content, 15);
+        PhoneDigits.Text = _phone;
+    }
+
+    private void OverridePassword_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter) OverrideOk_Click(sender, e);
+    }
+
+    private void OverrideOk_Click(object sender, RoutedEventArgs e) { }
+
+    private void Tutorial_Click(object sender, RoutedEventArgs e) { }
+
+    private void Custom_Click(object sender, RoutedEventArgs e) { }
+
+    private void Idle_Tap(object sender, MouseButtonEventArgs e) { }
+
+    private void Start_Click(object sender, RoutedEventArgs e) { }
+
+    private void PhoneOk_Click(object sender, RoutedEventArgs e) { }
+
+    private void MemberOption_Click(object sender, RoutedEventArgs e) { }
+
+    private void Video_Done(object sender, RoutedEventArgs e) { }
+
+    private void Video_Failed(object sender, ExceptionRoutedEventArgs e) { }
+
+    // ---- helpers ----
+
+    /// <summary>Keys 1-9, ⌫ and 0, three to a row.</summary>
+    private void BuildKeypad(System.Windows.Controls.Primitives.UniformGrid pad, RoutedEventHandler click)
+    {
+        foreach (var key in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "⌫", "0" })
+        {
+            var button = new Button { Content = key, Style = (Style)MainGrid.FindResource("Key") };
+            button.Click += click;
+            pad.Children.Add(button);
+        }
+    }
+
+    /// <summary>The digits after one key: ⌫ takes the last one off; a digit past <paramref name="max"/> is ignored.</summary>
+    private static string Typed(string digits, string key, int max) =>
+        key == "⌫" ? (digits.Length > 0 ? digits[..^1] : digits) : digits.Length < max ? digits + key : digits;
+
+    private static Visibility Shown(bool shown) => shown ? Visibility.Visible : Visibility.Collapsed;
+
+    /// <summary>A set hex colour, or the theme brush <paramref name="key"/> when it is empty.</summary>
+    private static void Colour(TextBlock text, string? hex, string key)
+    {
+        if (ConfigValidation.IsHexColour(hex)) text.Foreground = ThemeManager.Brush(hex, "#000000");
+        else text.SetResourceReference(TextBlock.ForegroundProperty, key);
+    }
+
+    /// <summary>The screen's picture when it uses one and it loads, else its colour, else the theme background.</summary>
+    private void Backdrop(bool usePicture, string picture, string colour)
+    {
+        if (usePicture && Picture(DataPath(picture)) is { } image)
+            MainGrid.Background = new ImageBrush(image) { Stretch = Stretch.UniformToFill };
+        else if (ConfigValidation.IsHexColour(colour))
+            MainGrid.Background = ThemeManager.Brush(colour, "#000000");
+        else
+            MainGrid.SetResourceReference(Panel.BackgroundProperty, "BackgroundBrush");
+    }
+
+    /// <summary>A picture file, read once; null when it is not there or does not load.</summary>
+    private static BitmapImage? Picture(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
+        try
+        {
+            var image = new BitmapImage();
+            image.BeginInit();
+            image.CacheOption = BitmapCacheOption.OnLoad;
+            image.UriSource = new Uri(path);
+            image.EndInit();
+            image.Freeze();
+            return image;
+        }
+        catch { return null; }
+    }
+
+    /// <summary>A background picture: rooted, or under %ProgramData%\VelvaNor.</summary>
+    private static string DataPath(string raw)
+    {
+        string p = (raw ?? "").Trim();
+        return p.Length == 0 || Path.IsPathRooted(p) ? p
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelvaNor", p);
+    }
+
+    /// <summary>The instructions PDF: rooted, or under the program folder.</summary>
+    private static string ProgramPath(string raw)
+    {
+        string p = (raw ?? "").Trim();
+        return p.Length == 0 || Path.IsPathRooted(p) ? p : Path.Combine(AppContext.BaseDirectory, p);
+    }
+
+    /// <summary>The instructions page, with https:// added when it has no scheme.</summary>
+    private static string WebAddress(string raw)
+    {
+        string u = (raw ?? "").Trim();
+        return u.Length == 0 || u.Contains("://", StringComparison.Ordinal) ? u : "https://" + u;
+    }
+
+    /// <summary>The golfer's first and last name from the booking (its title when it names no one).</summary>
+    private static (string First, string Last) Names(UpcomingEvent booking)
+    {
+        string name = (string.IsNullOrWhiteSpace(booking.AttendeeName) ? booking.Summary : booking.AttendeeName).Trim();
+        int space = name.IndexOf(' ');
+        return space < 0 ? (name, "") : (name[..space], name[(space + 1)..].Trim());
+    }
+
+    /// <summary>A screen template with {firstName}, {lastName}, {startTime} and {endTime} filled in.</summary>
+    private static string Fill(string template, string first, string last, DateTime startUtc, DateTime endUtc) =>
+        (template ?? "")
+            .Replace("{firstName}", first)
+            .Replace("{lastName}", last)
+            .Replace("{startTime}", startUtc.ToLocalTime().ToString("t"))
+            .Replace("{endTime}", endUtc.ToLocalTime().ToString("t"));
+}
