@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using VelvaNor.Common;
 
 namespace VelvaNor.Locker;
@@ -12,6 +13,10 @@ namespace VelvaNor.Locker;
 /// The lock window: full screen, topmost and borderless, with one panel per screen
 /// (<see cref="PreviewRenderer.WindowScreens"/>). In a preview run it only lays out the
 /// screens from the config it is given: it writes nothing and starts nothing.
+///
+/// Otherwise it runs the bay: the lock screen of the operating mode, and the session
+/// between unlock and lock, through the library's policies. One timer tick a second drives
+/// whatever waits on the clock.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -21,6 +26,16 @@ public partial class MainWindow : Window
     private string _pin = "";
     private string _phone = "";
     private bool _override;
+
+    private readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(1) };
+    /// <summary>When the instructions close.</summary>
+    private DateTime _screenUntilUtc;
+    /// <summary>What runs when the video ends or fails.</summary>
+    private Action? _afterVideo;
+    private WebBrowser? _browser;
+    /// <summary>True from unlock until the session ends or the bay is relocked.</summary>
+    private bool _sessionActive;
+    private SupportOverlayWindow? _support;
 
     /// <summary>How long the last window's construction took, by phase, for <c>--preview --timing</c>.</summary>
     public static string ConstructionProfile { get; private set; } = "";
@@ -51,7 +66,12 @@ public partial class MainWindow : Window
         ShowScreen("ActivationRequired");
         ConstructionProfile = $"xaml={xaml}ms config={config}ms content={sw.ElapsedMilliseconds - xaml - config}ms";
         if (Preview) return;
-        Loaded += (_, _) => Lock();
+        _tick.Tick += (_, _) => OnTick();
+        Loaded += (_, _) =>
+        {
+            _tick.Start();
+            Lock();
+        };
     }
 
     /// <summary>The saved settings; a preview takes its own config or reads the file without writing it.</summary>
@@ -63,20 +83,94 @@ public partial class MainWindow : Window
         return App.PreviewConfig ?? (File.Exists(path) ? PreviewRenderer.LoadConfigReadOnly(path) : new AppConfig());
     }
 
-    /// <summary>A second start with <c>--relock</c>: shows the lock screen again.</summary>
+    /// <summary>
+    /// A second start with <c>--relock</c>: ends any session and shows the lock screen again,
+    /// with the settings as they are saved now.
+    /// </summary>
     public void RelockRequested()
     {
         if (Preview) return;
+        EndSession();
+        StopVideo();
+        CloseInstructions();
+        _cfg = AppConfig.Load();
+        ApplyConfig();
+        _support?.ApplyConfig(_cfg);
         Lock();
     }
 
-    /// <summary>Covers the screen with the mode's first screen; ActivationRequired while the bay is not activated.</summary>
+    /// <summary>
+    /// Covers the screen with the mode's first screen. While the bay is not activated that is
+    /// ActivationRequired in every mode, and nothing on it leads anywhere.
+    /// </summary>
     private void Lock()
     {
         if (!IsVisible) Show();
         Activate();
+        UpdateSupport();
         if (!_cfg.IsActivated) ShowScreen("ActivationRequired");
         else ShowScreen(BookingMode ? "Idle" : "Splash");
+    }
+
+    /// <summary>Unlocks: the lock window steps aside for the session.</summary>
+    private void StepAside()
+    {
+        _screen = "";
+        Hide();
+        UpdateSupport();
+    }
+
+    /// <summary>A staff unlock (code, tutorial, custom button, Manager Override): a session with no end time, until relocked.</summary>
+    private void UnlockStaff()
+    {
+        _sessionActive = true;
+        StepAside();
+    }
+
+    /// <summary>Ends the session: hides the overlays, and covers the screen again.</summary>
+    private void EndSession()
+    {
+        if (!_sessionActive) return;
+        _sessionActive = false;
+        _support?.HideOverlay();
+        if (!IsVisible) Show();
+        Activate();
+    }
+
+    /// <summary>The support pill, shown while a session runs with the lock window aside.</summary>
+    private void UpdateSupport()
+    {
+        if (SupportOverlayVisibility.ShouldShow(_cfg, _sessionActive, lockScreenVisible: IsVisible, videoPlaying: _screen == "VideoPlayer"))
+        {
+            _support ??= new SupportOverlayWindow(_cfg);
+            _support.ShowOverlay();
+        }
+        else
+        {
+            _support?.HideOverlay();
+        }
+    }
+
+    private void OnTick()
+    {
+        var now = DateTime.UtcNow;
+        try
+        {
+            switch (_screen)
+            {
+                case "Instructions":
+                    if (now >= _screenUntilUtc)
+                    {
+                        CloseInstructions();
+                        ShowScreen("MainMenu");
+                    }
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            Log("locker.tick", ex.Message, Severity.Error);
+        }
     }
 
     private bool BookingMode => string.Equals(_cfg.OperatingMode, "ReservationCalendar", StringComparison.OrdinalIgnoreCase);
@@ -217,8 +311,30 @@ public partial class MainWindow : Window
     private void ShowInstructions()
     {
         bool pdf = string.Equals(_cfg.InstructionsMode, "pdf", StringComparison.OrdinalIgnoreCase);
-        InstructionsTarget.Text = pdf ? ProgramPath(_cfg.InstructionsPdfPath) : WebAddress(_cfg.InstructionsUrl);
+        string target = pdf ? ProgramPath(_cfg.InstructionsPdfPath) : WebAddress(_cfg.InstructionsUrl);
+        InstructionsTarget.Text = target;
         ShowScreen("Instructions");
+        if (Preview) return;
+        // It closes by itself and goes back to the menu (OnTick).
+        _screenUntilUtc = DateTime.UtcNow.AddSeconds(Math.Max(5, _cfg.InstructionsDurationSeconds));
+        try
+        {
+            _browser = new WebBrowser();
+            InstructionsPanel.Children.Add(_browser);
+            _browser.Navigate(new Uri(target));
+        }
+        catch (Exception ex)
+        {
+            Log("instructions", $"Could not show {target}: {ex.Message}", Severity.Warn);
+        }
+    }
+
+    private void CloseInstructions()
+    {
+        if (_browser is null) return;
+        InstructionsPanel.Children.Remove(_browser);
+        _browser.Dispose();
+        _browser = null;
     }
 
     private void ShowWelcome(UpcomingEvent booking, DateTime endUtc)
@@ -289,6 +405,7 @@ public partial class MainWindow : Window
     {
         _pin = Typed(_pin, (string)((Button)sender).Content, 4);
         PinDots.Text = new string('●', _pin.Length);
+        if (_pin.Length == 4) CheckEntry(AuthChannel.Pin, _cfg.UnlockCode, _pin);
     }
 
     private void PhoneKey_Click(object sender, RoutedEventArgs e)
@@ -302,11 +419,105 @@ public partial class MainWindow : Window
         if (e.Key == Key.Enter) OverrideOk_Click(sender, e);
     }
 
-    private void OverrideOk_Click(object sender, RoutedEventArgs e) { }
+    private void OverrideOk_Click(object sender, RoutedEventArgs e) =>
+        CheckEntry(AuthChannel.AdminPassword, _cfg.AdminPassword, OverridePassword.Password);
 
-    private void Tutorial_Click(object sender, RoutedEventArgs e) { }
+    /// <summary>
+    /// The unlock code or the admin password, under the lockout that outlives restarts: a
+    /// paused channel is not checked at all, a right entry unlocks, a wrong one counts.
+    /// </summary>
+    private void CheckEntry(AuthChannel channel, string stored, string input)
+    {
+        var store = AuthLockoutStore.Default;
+        var wait = store.Remaining(channel);
+        string? message = null;
+        if (wait > TimeSpan.Zero)
+        {
+            message = AuthLockoutPolicy.LockedMessage(wait);
+        }
+        else if (Credentials.Verify(stored, input))
+        {
+            store.RecordSuccess(channel);
+            UnlockStaff();
+            return;
+        }
+        else
+        {
+            var outcome = store.RecordFailure(channel, channel == AuthChannel.Pin ? "lock screen keypad" : "lock screen Manager Override");
+            string wrong = channel == AuthChannel.Pin ? "Wrong code." : "Wrong password.";
+            message = outcome.LockedFor is { } held ? AuthLockoutPolicy.LockedMessage(held)
+                : $"{wrong} {outcome.FailuresLeft} {(outcome.FailuresLeft == 1 ? "try" : "tries")} left.";
+        }
+        BeginPin(_override);
+        PinMessage.Text = message;
+    }
 
-    private void Custom_Click(object sender, RoutedEventArgs e) { }
+    /// <summary>Watch Tutorial: the intro video, then the bay unlocks.</summary>
+    private void Tutorial_Click(object sender, RoutedEventArgs e) => PlayVideo(_cfg.GetAbsoluteVideoPath(), UnlockStaff);
+
+    /// <summary>
+    /// A custom button, checked again at the tap (its file may have gone since it was saved). A
+    /// video plays and returns to the menu; anything else opens and the bay unlocks.
+    /// </summary>
+    private void Custom_Click(object sender, RoutedEventArgs e)
+    {
+        bool first = (string)((Button)sender).Tag == "1";
+        string type = first ? _cfg.CustomButton1ActionType : _cfg.CustomButton2ActionType;
+        string target = (first ? _cfg.CustomButton1Target : _cfg.CustomButton2Target).Trim();
+        if (CustomActionPolicy.Reject(type, target) is { } why)
+        {
+            Log("menu.custom", $"Custom button {(first ? 1 : 2)}: {why}", Severity.Warn);
+            MenuMessage.Text = why;
+            return;
+        }
+        if (type == "PlayLocalVideo")
+        {
+            PlayVideo(target, () => ShowScreen("MainMenu"));
+            return;
+        }
+        try
+        {
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
+        }
+        catch (Exception ex)
+        {
+            Log("menu.custom", $"Custom button {(first ? 1 : 2)}: could not open {target} ({ex.Message})", Severity.Error);
+            MenuMessage.Text = "Could not open it. Please ask a member of staff.";
+            return;
+        }
+        UnlockStaff();
+    }
+
+    /// <summary>Plays a video full screen, then runs <paramref name="then"/> (also when it cannot play).</summary>
+    private void PlayVideo(string path, Action then)
+    {
+        _afterVideo = then;
+        ShowScreen("VideoPlayer");
+        try
+        {
+            Video.Source = new Uri(path);
+            Video.Play();
+        }
+        catch (Exception ex)
+        {
+            Log("video", $"Could not play {path}: {ex.Message}", Severity.Warn);
+            VideoDone();
+        }
+    }
+
+    private void VideoDone()
+    {
+        var then = _afterVideo;
+        StopVideo();
+        then?.Invoke();
+    }
+
+    private void StopVideo()
+    {
+        _afterVideo = null;
+        Video.Stop();
+        Video.Source = null;
+    }
 
     private void Idle_Tap(object sender, MouseButtonEventArgs e) { }
 
@@ -316,11 +527,21 @@ public partial class MainWindow : Window
 
     private void MemberOption_Click(object sender, RoutedEventArgs e) { }
 
-    private void Video_Done(object sender, RoutedEventArgs e) { }
+    private void Video_Done(object sender, RoutedEventArgs e) => VideoDone();
 
-    private void Video_Failed(object sender, ExceptionRoutedEventArgs e) { }
+    private void Video_Failed(object sender, ExceptionRoutedEventArgs e)
+    {
+        Log("video", "The video could not play: " + e.ErrorException?.Message, Severity.Warn);
+        VideoDone();
+    }
 
     // ---- helpers ----
+
+    private static void Log(string eventType, string message, Severity severity)
+    {
+        try { ActivityLog.Write(eventType, message, severity); }
+        catch { /* the log must never stop the lock screen */ }
+    }
 
     /// <summary>Keys 1-9, ⌫ and 0, three to a row.</summary>
     private void BuildKeypad(System.Windows.Controls.Primitives.UniformGrid pad, RoutedEventHandler click)
