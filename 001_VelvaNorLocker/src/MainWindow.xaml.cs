@@ -36,6 +36,27 @@ public partial class MainWindow : Window
     /// <summary>True from unlock until the session ends or the bay is relocked.</summary>
     private bool _sessionActive;
     private SupportOverlayWindow? _support;
+    private int _ticks;
+
+    // The booking on the Welcome screen, and the session's clock.
+    private UpcomingEvent? _booking;
+    private DateTime _welcomeEndUtc;
+    private (string First, string Last) _golfer;
+    private DateTime _sessionStartUtc;
+    /// <summary>Null for a staff unlock, which lasts until relocked.</summary>
+    private DateTime? _sessionEndUtc;
+    private bool _memberSession;
+    /// <summary>Whether the session started apps, and through the View / GSPro start.</summary>
+    private bool _launched, _advanced;
+    private (int First, int Final) _warnAt;
+    private MemberWarningStage _warnShown;
+    private MemberTimeWarningWindow? _warning;
+    private DateTime _standbyStartedUtc;
+    private DateTime? _appSeenUtc;
+    private SessionWatchdog? _watchdog;
+    private ConnectorLinkWatch? _linkWatch;
+    private string? _dbError;
+    private DateTime _toastUntilUtc;
 
     /// <summary>How long the last window's construction took, by phase, for <c>--preview --timing</c>.</summary>
     public static string ConstructionProfile { get; private set; } = "";
@@ -108,8 +129,151 @@ public partial class MainWindow : Window
         if (!IsVisible) Show();
         Activate();
         UpdateSupport();
-        if (!_cfg.IsActivated) ShowScreen("ActivationRequired");
-        else ShowScreen(BookingMode ? "Idle" : "Splash");
+        if (!_cfg.IsActivated)
+        {
+            ShowScreen("ActivationRequired");
+        }
+        else if (!BookingMode)
+        {
+            ShowScreen("Splash");
+        }
+        else
+        {
+            try { CustomerDatabase.Initialize(); }
+            catch (Exception ex) { DbFailed(ex); }
+            ShowIdleOrWelcome();
+        }
+    }
+
+    /// <summary>The booking on now gets its Welcome; with none, Idle.</summary>
+    private void ShowIdleOrWelcome()
+    {
+        if (ActiveBooking() is { } booking) ShowWelcome(booking, ChainEnd(booking, booking.EndTime));
+        else ShowScreen("Idle");
+    }
+
+    private UpcomingEvent? ActiveBooking()
+    {
+        try { return CustomerDatabase.GetActiveMyBayEvent(); }
+        catch (Exception ex) { DbFailed(ex); return null; }
+    }
+
+    /// <summary>When the booking ends, carried over back-to-back entries for the same golfer.</summary>
+    private DateTime ChainEnd(UpcomingEvent booking, DateTime fallback)
+    {
+        try
+        {
+            var from = booking.EndTime - BookingContinuation.Tolerance;
+            return BookingContinuation.ChainEnd(booking, CustomerDatabase.GetMyBayEventsStartingBetween(from, from.AddHours(12)));
+        }
+        catch (Exception ex) { DbFailed(ex); return fallback; }
+    }
+
+    /// <summary>Logs a failed database read once, not every tick.</summary>
+    private void DbFailed(Exception ex)
+    {
+        if (ex.Message != _dbError) Log("bookings", "Could not read the customer database: " + ex.Message, Severity.Warn);
+        _dbError = ex.Message;
+    }
+
+    /// <summary>
+    /// A booking or member session: starts the session apps off the UI thread, one watchdog
+    /// and one link watch, then (after the intro video when asked) Standby until the
+    /// simulator is up.
+    /// </summary>
+    private void StartSession(DateTime endUtc, (int First, int Final) warnAt, bool advanced, bool intro)
+    {
+        _sessionActive = true;
+        _sessionStartUtc = _standbyStartedUtc = DateTime.UtcNow;
+        _sessionEndUtc = endUtc;
+        _warnAt = warnAt;
+        _warnShown = MemberWarningStage.None;
+        _appSeenUtc = null;
+        _advanced = advanced;
+        // A launch mode that puts nothing on the bay has nothing to start or stand by for.
+        _launched = advanced || SessionWatchdog.ComponentsFor(_cfg.SessionLaunchMode).Count > 0;
+        var cfg = _cfg;
+        if (_launched)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    if (advanced) SessionAppLauncher.LaunchAdvancedForSession(cfg);
+                    else SessionAppLauncher.LaunchForSession(cfg);
+                }
+                catch (Exception ex) { Log("session.launch", "The session apps did not start: " + ex.Message, Severity.Error); }
+            });
+        }
+        _watchdog = SessionWatchdog.StartIfEnabled(cfg);
+        _linkWatch = ConnectorLinkWatch.StartIfEnabled(cfg);
+        if (intro) PlayVideo(cfg.GetAbsoluteVideoPath(), AfterIntro);
+        else AfterIntro();
+    }
+
+    private void AfterIntro()
+    {
+        if (_launched) ShowScreen("Standby");
+        else StepAside();
+    }
+
+    /// <summary>Standby until StandbyPolicy releases it; the assistance screen when the launch monitor is not ready.</summary>
+    private void StandbyTick(DateTime now)
+    {
+        if (_appSeenUtc is null && SessionAppLauncher.IsSessionAppRunning()) _appSeenUtc = now;
+        bool deviceNotReady = SessionAppLauncher.LaunchMonitorNotReady && StandbyPolicy.LaunchMonitorMatters(_cfg.SessionLaunchMode);
+        switch (StandbyPolicy.Decide(_standbyStartedUtc, now, _appSeenUtc, deviceNotReady))
+        {
+            case StandbyDecision.Release: StepAside(); break;
+            case StandbyDecision.NeedsAssistance: if (_screen != "StandbyNeedsAssistance") ShowScreen("StandbyNeedsAssistance"); break;
+            default: if (_screen != "Standby") ShowScreen("Standby"); break;
+        }
+    }
+
+    /// <summary>The session's clock: the end moving, the time warnings, and the end itself.</summary>
+    private void SessionTick(DateTime now, DateTime end)
+    {
+        // Every half minute the end is read again: a back-to-back entry carries a booking on,
+        // and a booking landing shortens a member's time to keep the gap before it.
+        if (_ticks % 30 == 0)
+        {
+            DateTime moved = end;
+            if (_memberSession)
+            {
+                try { moved = MemberSessionPolicy.ClampEndUtc(end, CustomerDatabase.GetNextMyBayEvent()?.StartTime, _cfg.MemberBookingGapMinutes); }
+                catch (Exception ex) { DbFailed(ex); }
+            }
+            else if (_booking is not null)
+            {
+                moved = ChainEnd(_booking, end);
+            }
+            if (moved != end)
+            {
+                _sessionEndUtc = end = moved;
+                _warning?.UpdateEnd(end);
+            }
+        }
+
+        var remaining = end - now;
+        if (remaining <= TimeSpan.Zero)
+        {
+            EndSession();
+            ShowEnded(_golfer, _sessionStartUtc, end);
+            _screenUntilUtc = now.AddSeconds(5);
+            return;
+        }
+        var d = SessionWarningPolicy.Decide(remaining, _warnAt.First, _warnAt.Final, _warnShown);
+        if (d.Show)
+        {
+            _warning ??= new MemberTimeWarningWindow();
+            if (d.Shown == MemberWarningStage.Final) _warning.ShowFinal(end, _cfg);
+            else _warning.ShowFirst(end, _cfg);
+        }
+        else if (d.Hide)
+        {
+            _warning?.HideWarning();
+        }
+        _warnShown = d.Shown;
     }
 
     /// <summary>Unlocks: the lock window steps aside for the session.</summary>
@@ -127,12 +291,37 @@ public partial class MainWindow : Window
         StepAside();
     }
 
-    /// <summary>Ends the session: hides the overlays, and covers the screen again.</summary>
+    /// <summary>
+    /// Ends the session: closes what it started when the settings say so, stops the watchers,
+    /// hides the overlays, and covers the screen again.
+    /// </summary>
     private void EndSession()
     {
         if (!_sessionActive) return;
         _sessionActive = false;
+        _sessionEndUtc = null;
+        _watchdog?.Stop();
+        _watchdog = null;
+        _linkWatch?.Stop();
+        _linkWatch = null;
         _support?.HideOverlay();
+        _warning?.HideWarning();
+        StopVideo();
+        if (_launched && _cfg.CloseSimulatorAtSessionEnd)
+        {
+            var cfg = _cfg;
+            bool advanced = _advanced;
+            Task.Run(() =>
+            {
+                try
+                {
+                    if (advanced) SessionAppLauncher.StopAdvancedForSession(cfg);
+                    else SessionAppLauncher.StopForSession(cfg);
+                }
+                catch (Exception ex) { Log("session.stop", "The session apps did not stop: " + ex.Message, Severity.Error); }
+            });
+        }
+        _launched = false;
         if (!IsVisible) Show();
         Activate();
     }
@@ -154,10 +343,27 @@ public partial class MainWindow : Window
     private void OnTick()
     {
         var now = DateTime.UtcNow;
+        _ticks++;
         try
         {
+            if (_sessionActive && _sessionEndUtc is { } end) SessionTick(now, end);
             switch (_screen)
             {
+                case "Idle":
+                    if (now >= _toastUntilUtc) WalkInToast.Visibility = Visibility.Collapsed;
+                    if (_ticks % 5 == 0 && ActiveBooking() is { } booking) ShowWelcome(booking, ChainEnd(booking, booking.EndTime));
+                    break;
+                case "Welcome":
+                    // A booking nobody started is over at its end.
+                    if (now >= _welcomeEndUtc) ShowIdleOrWelcome();
+                    break;
+                case "SessionEnded":
+                    if (now >= _screenUntilUtc) ShowIdleOrWelcome();
+                    break;
+                case "Standby":
+                case "StandbyNeedsAssistance":
+                    StandbyTick(now);
+                    break;
                 case "Instructions":
                     if (now >= _screenUntilUtc)
                     {
@@ -339,6 +545,8 @@ public partial class MainWindow : Window
 
     private void ShowWelcome(UpcomingEvent booking, DateTime endUtc)
     {
+        _booking = booking;
+        _welcomeEndUtc = endUtc;
         var (first, last) = Names(booking);
         WelcomeTitle.Text = Fill(_cfg.WelcomeTitleTemplate, first, last, booking.StartTime, endUtc);
         WelcomeTime.Text = Fill(_cfg.WelcomeSessionTimeTemplate, first, last, booking.StartTime, endUtc);
@@ -519,9 +727,38 @@ public partial class MainWindow : Window
         Video.Source = null;
     }
 
-    private void Idle_Tap(object sender, MouseButtonEventArgs e) { }
+    /// <summary>A tap on Idle with no booking on: the walk-in message for 3 seconds, unless Sign In is the walk-in path.</summary>
+    private void Idle_Tap(object sender, MouseButtonEventArgs e)
+    {
+        if (_cfg.MemberModeEnabled || string.IsNullOrWhiteSpace(_cfg.WalkInToastMessage)) return;
+        WalkInToast.Text = _cfg.WalkInToastMessage;
+        WalkInToast.Visibility = Visibility.Visible;
+        _toastUntilUtc = DateTime.UtcNow.AddSeconds(3);
+    }
 
-    private void Start_Click(object sender, RoutedEventArgs e) { }
+    /// <summary>
+    /// Start, or View / GSPro: counts the arrival, then starts the session to the booking's
+    /// end. A golfer not seen before watches the intro video first when that is on.
+    /// </summary>
+    private void Start_Click(object sender, RoutedEventArgs e)
+    {
+        if (_booking is not { } booking || _sessionActive) return;
+        _golfer = Names(booking);
+        bool firstVisit = true;
+        try
+        {
+            var customer = CustomerDatabase.FindCustomer(booking.AttendeeEmail, booking.AttendeePhone, _golfer.First, _golfer.Last);
+            if (customer is not null)
+            {
+                firstVisit = customer.TimesArrived == 0;
+                CustomerDatabase.IncrementTimesArrived(customer.Id);
+            }
+        }
+        catch (Exception ex) { DbFailed(ex); }
+        _memberSession = false;
+        StartSession(ChainEnd(booking, booking.EndTime), SessionWarningPolicy.BookingMinutes(_cfg),
+            advanced: sender == AdvancedButton, intro: firstVisit && _cfg.AutoPlayIntroForNewCustomers);
+    }
 
     private void PhoneOk_Click(object sender, RoutedEventArgs e) { }
 
