@@ -607,7 +607,7 @@ public partial class MainWindow : Window
 
     private void SignIn_Click(object sender, RoutedEventArgs e) => BeginPhone();
 
-    private void MemberBack_Click(object sender, RoutedEventArgs e) => ShowScreen("Idle");
+    private void MemberBack_Click(object sender, RoutedEventArgs e) => ShowIdleOrWelcome();
 
     private void PinKey_Click(object sender, RoutedEventArgs e)
     {
@@ -760,9 +760,58 @@ public partial class MainWindow : Window
             advanced: sender == AdvancedButton, intro: firstVisit && _cfg.AutoPlayIntroForNewCustomers);
     }
 
-    private void PhoneOk_Click(object sender, RoutedEventArgs e) { }
+    /// <summary>
+    /// Member sign-in: refused while the last good calendar sync is too old; an unknown
+    /// number, or one that may not sign in, reads as not found. Then the time picker, or the
+    /// booked message when no option fits before the next booking.
+    /// </summary>
+    private void PhoneOk_Click(object sender, RoutedEventArgs e)
+    {
+        var now = DateTime.UtcNow;
+        // The calendar sync writes its status into the saved settings as it runs, so it is read fresh.
+        var synced = AppConfig.Load();
+        var gate = MemberSyncPolicy.Evaluate(now,
+            MemberSyncPolicy.LastSuccessUtc(synced.CalendarLastOkSyncIso, synced.CalendarLastSyncIso, synced.CalendarLastSyncStatus),
+            synced.CalendarLastSyncStatus, _cfg.MemberSyncMaxAgeMinutes);
+        if (!gate.Allowed)
+        {
+            Log("member.signin", "Member sign-in refused: " + gate.Reason, Severity.Warn);
+            PhoneMessage.Text = "Sign-in is not available right now. Please ask a member of staff.";
+            return;
+        }
+        Customer? member;
+        UpcomingEvent? next;
+        try
+        {
+            member = CustomerDatabase.GetCustomerByPhone(_phone);
+            next = CustomerDatabase.GetNextMyBayEvent();
+        }
+        catch (Exception ex)
+        {
+            DbFailed(ex);
+            PhoneMessage.Text = _cfg.MemberNotFoundMessage;
+            return;
+        }
+        if (member is null || !MemberSessionPolicy.MaySignIn(member.IsMember, _cfg.MemberRequireMemberFlag))
+        {
+            PhoneMessage.Text = _cfg.MemberNotFoundMessage;
+            return;
+        }
+        _golfer = (member.FirstName, member.LastName);
+        var options = MemberSessionPolicy.Options(now, next?.StartTime,
+            _cfg.MemberMaxSessionMinutes, _cfg.MemberMinFreeMinutes, _cfg.MemberBookingGapMinutes);
+        if (options.Count == 0) ShowBooked(next?.StartTime ?? now);
+        else ShowMemberTime(_phone, options);
+    }
 
-    private void MemberOption_Click(object sender, RoutedEventArgs e) { }
+    /// <summary>The chosen time: a member session to that end, with the member warnings.</summary>
+    private void MemberOption_Click(object sender, RoutedEventArgs e)
+    {
+        if (_sessionActive || ((Button)sender).Tag is not MemberTimeOption option) return;
+        _booking = null;
+        _memberSession = true;
+        StartSession(option.EndUtc, SessionWarningPolicy.MemberMinutes(_cfg), advanced: false, intro: false);
+    }
 
     private void Video_Done(object sender, RoutedEventArgs e) => VideoDone();
 
