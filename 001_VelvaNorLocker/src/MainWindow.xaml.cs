@@ -233,9 +233,10 @@ public partial class MainWindow : Window
     /// <summary>The session's clock: the end moving, the time warnings, and the end itself.</summary>
     private void SessionTick(DateTime now, DateTime end)
     {
-        // Every half minute the end is read again: a back-to-back entry carries a booking on,
-        // and a booking landing shortens a member's time to keep the gap before it.
-        if (_ticks % 30 == 0)
+        // Every half minute, and once more at the end, the end is read again: a back-to-back
+        // entry carries a booking on, and a booking landing shortens a member's time to keep
+        // the gap before it.
+        if (_ticks % 30 == 0 || end <= now)
         {
             DateTime moved = end;
             if (_memberSession)
