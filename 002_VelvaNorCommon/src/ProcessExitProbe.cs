@@ -15,8 +15,15 @@ public sealed class ProcessExitProbe : IDisposable
     /// <summary>A probe on process <paramref name="pid"/>; one that could not be opened reports an unknown exit.</summary>
     public static ProcessExitProbe Open(int pid)
     {
-        try { return new ProcessExitProbe(Process.GetProcessById(pid)); }
-        catch { return new ProcessExitProbe(null); }
+        Process? process = null;
+        try
+        {
+            process = Process.GetProcessById(pid);
+            // Opening the handle now, while the process runs, is what lets ExitCode be read later.
+            _ = process.Handle;
+            return new ProcessExitProbe(process);
+        }
+        catch { process?.Dispose(); return new ProcessExitProbe(null); }
     }
 
     /// <summary>The exit code once the process has exited; null while it runs or when it cannot be read.</summary>
