@@ -296,6 +296,7 @@ public partial class SupportOverlayWindow : Window
         PositionOnScreen();
     }
 
+    /// <summary>Runs a confirmed entry off the UI thread, then shows the done text or the failure message.</summary>
     private async Task RunAsync(SupportMenuItem item)
     {
         _busy = true;
