@@ -81,19 +81,19 @@ public class LaunchTests : IDisposable
     }
 
     [Fact]
-    public void Uneekor3rdParty_ClicksTheGsProTile_AndStartsGsProWhileTheLauncherWaits()
+    public async Task Uneekor3rdParty_ClicksTheGsProTile_AndStartsGsProWhileTheLauncherWaits()
     {
         var port = StartLauncher();
         SessionAppLauncher.LaunchForSession(Config("Uneekor3rdParty", port));
 
         Assert.True(SessionAppLauncher.IsSessionAppRunning());
         Assert.False(SessionAppLauncher.LaunchMonitorNotReady);
-        Assert.Equal("/third-party", UneekorLauncherClient.GetLocationAsync(port).Result);
-        Assert.True(UneekorLauncherClient.IsWaitingForThirdPartyAsync(port).Result);
+        Assert.Equal("/third-party", await UneekorLauncherClient.GetLocationAsync(port));
+        Assert.True(await UneekorLauncherClient.IsWaitingForThirdPartyAsync(port));
 
         // Exit takes the Launcher back to its tile grid.
-        Assert.True(UneekorLauncherClient.StopSessionAsync(port).Result.Ok);
-        Assert.Equal("/home", UneekorLauncherClient.GetLocationAsync(port).Result);
+        Assert.True((await UneekorLauncherClient.StopSessionAsync(port)).Ok);
+        Assert.Equal("/home", await UneekorLauncherClient.GetLocationAsync(port));
     }
 
     [Fact]
@@ -117,7 +117,7 @@ public class LaunchTests : IDisposable
         Assert.True(SessionAppLauncher.WaitForSessionApp(TimeSpan.FromSeconds(10)));
         var said = new List<string>();
 
-        Assert.Equal(0, WatchdogSelfTest.Run(cfg, said.Add));
+        Assert.True(WatchdogSelfTest.Run(cfg, said.Add) == 0, string.Join("\n", said));
         Assert.Contains(said, s => s.Contains("PASS crash recovered"));
     }
 
