@@ -20,7 +20,9 @@ public sealed class ProcessExitProbe : IDisposable
         {
             process = Process.GetProcessById(pid);
             // Opening the handle now, while the process runs, is what lets ExitCode be read later.
-            _ = process.Handle;
+            // Off Windows only the parent can learn an exit code (the runtime would say 0 for any
+            // other process), so there the exit of a process this one did not start stays unknown.
+            if (OperatingSystem.IsWindows() || ParentOf(pid) == Environment.ProcessId) _ = process.Handle;
             return new ProcessExitProbe(process);
         }
         catch { process?.Dispose(); return new ProcessExitProbe(null); }
@@ -43,6 +45,13 @@ public sealed class ProcessExitProbe : IDisposable
         0 => "0 (normal)",
         int c => $"{c} (0x{c:X8})",
     };
+
+    /// <summary>The parent process id from /proc (Linux), or null.</summary>
+    private static int? ParentOf(int pid)
+    {
+        try { var stat = File.ReadAllText($"/proc/{pid}/stat"); return int.Parse(stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1]); }
+        catch { return null; }
+    }
 
     public void Dispose() => _process?.Dispose();
 }
