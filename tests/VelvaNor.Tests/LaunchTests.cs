@@ -17,6 +17,7 @@ public class LaunchTests : IDisposable
     private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/', '\\')).Parent!.Name;
 
     private readonly List<Process> _started = new();
+    private readonly List<string> _profiles = new();
 
     private static string FindRepo(string dir) =>
         File.Exists(Path.Combine(dir, "VelvaNor.slnx")) ? dir : FindRepo(Path.GetDirectoryName(dir.TrimEnd('/', '\\'))!);
@@ -34,7 +35,7 @@ public class LaunchTests : IDisposable
         WatchdogEnabled = true,
     };
 
-    /// <summary>Kills the stand-ins this run started (found by their path) and the chromium it started.</summary>
+    /// <summary>Kills the stand-ins this run started (found by their path) and the chromium it started, with its profile.</summary>
     public void Dispose()
     {
         foreach (var name in new[] { "GSPro", "GSPconnect" })
@@ -46,6 +47,10 @@ public class LaunchTests : IDisposable
         {
             try { p.Kill(true); p.WaitForExit(5000); } catch { }
         }
+        foreach (var dir in _profiles)
+        {
+            try { Directory.Delete(dir, true); } catch { }
+        }
     }
 
     /// <summary>Starts the Launcher stand-in on a free port and waits for its page; returns the port.</summary>
@@ -56,6 +61,7 @@ public class LaunchTests : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var profile = Directory.CreateTempSubdirectory("velvanor-launcher-").FullName;
+        _profiles.Add(profile);
         var page = new Uri(Path.Combine(Repo, "stubs", "UneekorLauncher", "index.html")) + query + "#/home";
         _started.Add(Process.Start(new ProcessStartInfo("/usr/bin/chromium",
             "--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking " +
