@@ -39,6 +39,9 @@ namespace VelvaNor.Locker
 
         protected override void OnStartup(System.Windows.StartupEventArgs e)
         {
+            // The lock window opens only past the modes below; each of them exits without it.
+            Uri? startupUri = StartupUri;
+            StartupUri = null;
             // Scriptable config command line, handled by ConfigCli; exits when
             // it applies.
             {
@@ -191,6 +194,7 @@ namespace VelvaNor.Locker
                 return;
             }
 
+            StartupUri = startupUri;
             StartWakeListener();
             base.OnStartup(e);
         }

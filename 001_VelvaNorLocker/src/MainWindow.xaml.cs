@@ -87,6 +87,8 @@ public partial class MainWindow : Window
         ShowScreen("ActivationRequired");
         ConstructionProfile = $"xaml={xaml}ms config={config}ms content={sw.ElapsedMilliseconds - xaml - config}ms";
         if (Preview) return;
+        // Alt+F4 must not open the bay; the application's own shutdown still closes it.
+        Closing += (_, e) => e.Cancel = true;
         _tick.Tick += (_, _) => OnTick();
         Loaded += (_, _) =>
         {

@@ -152,7 +152,7 @@ public sealed class AppConfig
 
     // ---- lock screen text ----
     public string SplashTitle { get; set; } = "Welcome";
-    public string SplashSubtitle { get; set; } = "Touch anywhere to continue";
+    public string SplashSubtitle { get; set; } = "";
     public bool ShowCustomMessage { get; set; }
     public string CustomMessage { get; set; } = "";
     public string PinScreenTitle { get; set; } = "Enter your 4-digit code";
@@ -216,7 +216,10 @@ public sealed class AppConfig
     /// Reads <paramref name="path"/>. A plain-text file, or one whose credentials were still
     /// plain, is saved back (encrypted, hashed) at once. A missing file gives the defaults.
     /// </summary>
-    public static AppConfig LoadFrom(string path)
+    public static AppConfig LoadFrom(string path) => LoadFrom(path, readOnly: false);
+
+    /// <summary>A read-only load neither saves the file nor logs an unreadable one.</summary>
+    private static AppConfig LoadFrom(string path, bool readOnly)
     {
         if (!File.Exists(path)) return new AppConfig { _path = path };
         ConfigProtection.Kind kind;
@@ -224,24 +227,24 @@ public sealed class AppConfig
         try { kind = ConfigProtection.Classify(File.ReadAllText(path), out json, out error); }
         catch (Exception ex)
         {
-            return Fallback(path, "config.read_failed", $"Could not read {path} ({ex.GetType().Name}: {ex.Message}).");
+            return Fallback(path, readOnly, "config.read_failed", $"Could not read {path} ({ex.GetType().Name}: {ex.Message}).");
         }
         if (kind == ConfigProtection.Kind.Invalid)
-            return Fallback(path, "config.unreadable", $"{path}: {error}.");
+            return Fallback(path, readOnly, "config.unreadable", $"{path}: {error}.");
 
         AppConfig? cfg;
         try { cfg = JsonSerializer.Deserialize<AppConfig>(json!, JsonOptions); }
         catch (Exception ex)
         {
-            return Fallback(path, "config.unreadable", $"{path}: settings do not match ({ex.GetType().Name}: {ex.Message}).");
+            return Fallback(path, readOnly, "config.unreadable", $"{path}: settings do not match ({ex.GetType().Name}: {ex.Message}).");
         }
-        if (cfg is null) return Fallback(path, "config.unreadable", $"{path}: settings are null.");
+        if (cfg is null) return Fallback(path, readOnly, "config.unreadable", $"{path}: settings are null.");
         cfg._path = path;
         cfg.CrossBayCalendarIds ??= new();
         cfg.SupportMenuItems ??= new();
 
         bool hashed = Credentials.MigratePlaintext(cfg);
-        if (kind == ConfigProtection.Kind.Plaintext || hashed)
+        if (!readOnly && (kind == ConfigProtection.Kind.Plaintext || hashed))
         {
             // A failed save is logged as config.save_failed; the settings are still usable.
             try { cfg.Save(kind == ConfigProtection.Kind.Plaintext ? "encrypt plain-text settings" : "hash credentials"); }
@@ -250,20 +253,28 @@ public sealed class AppConfig
         return cfg;
     }
 
-    private static AppConfig Fallback(string path, string eventType, string message)
+    private static AppConfig Fallback(string path, bool readOnly, string eventType, string message)
     {
-        Log(eventType, message + " Running on defaults; the file is left as it is.", Severity.Error);
+        if (!readOnly) Log(eventType, message + " Running on defaults; the file is left as it is.", Severity.Error);
         return new AppConfig { _path = path, IsUnreadableFallback = true };
     }
 
-    /// <summary>Loads, retrying until the file reads or <paramref name="timeout"/> passes.</summary>
+    /// <summary>
+    /// Reads the settings without writing them, retrying until the file reads or
+    /// <paramref name="timeout"/> passes; only a file still unreadable then is logged.
+    /// </summary>
     public static AppConfig LoadReadable(TimeSpan timeout)
     {
         var sw = Stopwatch.StartNew();
         while (true)
         {
-            AppConfig cfg = Load();
-            if (!cfg.IsUnreadableFallback || sw.Elapsed >= timeout) return cfg;
+            AppConfig cfg = LoadFrom(GetConfigFilePath(), readOnly: true);
+            if (!cfg.IsUnreadableFallback) return cfg;
+            if (sw.Elapsed >= timeout)
+            {
+                Log("config.unreadable", $"{GetConfigFilePath()} stayed unreadable for {timeout.TotalSeconds:0}s; running on defaults.", Severity.Error);
+                return cfg;
+            }
             Thread.Sleep(500);
         }
     }
