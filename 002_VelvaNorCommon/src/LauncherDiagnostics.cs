@@ -18,10 +18,13 @@ public sealed class LauncherDiagnostics : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly List<string> _entries = new();
     private readonly string? _unavailable;
+    // Enabling the domains replays what the page reported earlier; only what came after Start counts.
+    private readonly double _sinceMs;
 
-    private LauncherDiagnostics(int cdpPort, ClientWebSocket? ws, string? unavailable)
+    private LauncherDiagnostics(int cdpPort, ClientWebSocket? ws, string? unavailable, double sinceMs = 0)
     {
         _cdpPort = cdpPort;
+        _sinceMs = sinceMs;
         _ws = ws;
         _unavailable = unavailable;
         if (ws is not null) _ = Task.Run(RecordAsync);
@@ -31,6 +34,7 @@ public sealed class LauncherDiagnostics : IDisposable
     public static LauncherDiagnostics Start(int cdpPort, string? pageWebSocketUrl)
     {
         if (pageWebSocketUrl is null) return new LauncherDiagnostics(cdpPort, null, "no Launcher page to watch");
+        double sinceMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var ws = new ClientWebSocket();
         try
         {
@@ -38,7 +42,7 @@ public sealed class LauncherDiagnostics : IDisposable
             ws.ConnectAsync(new Uri(pageWebSocketUrl), cts.Token).GetAwaiter().GetResult();
             Cdp.SendAsync(ws, 1, "Runtime.enable", null, cts.Token).GetAwaiter().GetResult();
             Cdp.SendAsync(ws, 2, "Log.enable", null, cts.Token).GetAwaiter().GetResult();
-            return new LauncherDiagnostics(cdpPort, ws, null);
+            return new LauncherDiagnostics(cdpPort, ws, null, sinceMs);
         }
         catch (Exception ex)
         {
@@ -72,6 +76,8 @@ public sealed class LauncherDiagnostics : IDisposable
         {
             while (await Cdp.ReceiveAsync(_ws!, _stop.Token) is JsonNode message)
             {
+                var p = message["params"];
+                if ((double?)(p?["timestamp"] ?? p?["entry"]?["timestamp"]) < _sinceMs) continue;
                 var entry = Describe(message);
                 if (entry is null) continue;
                 lock (_entries)

@@ -9,8 +9,9 @@ namespace VelvaNor.Common;
 public sealed class ProcessExitProbe : IDisposable
 {
     private readonly Process? _process;
+    private readonly bool _readable;
 
-    private ProcessExitProbe(Process? process) { _process = process; }
+    private ProcessExitProbe(Process? process, bool readable = false) { _process = process; _readable = readable; }
 
     /// <summary>A probe on process <paramref name="pid"/>; one that could not be opened reports an unknown exit.</summary>
     public static ProcessExitProbe Open(int pid)
@@ -22,8 +23,9 @@ public sealed class ProcessExitProbe : IDisposable
             // Opening the handle now, while the process runs, is what lets ExitCode be read later.
             // Off Windows only the parent can learn an exit code (the runtime would say 0 for any
             // other process), so there the exit of a process this one did not start stays unknown.
-            if (OperatingSystem.IsWindows() || ParentOf(pid) == Environment.ProcessId) _ = process.Handle;
-            return new ProcessExitProbe(process);
+            bool readable = OperatingSystem.IsWindows() || ParentOf(pid) == Environment.ProcessId;
+            if (readable) _ = process.Handle;
+            return new ProcessExitProbe(process, readable);
         }
         catch { process?.Dispose(); return new ProcessExitProbe(null); }
     }
@@ -33,7 +35,7 @@ public sealed class ProcessExitProbe : IDisposable
     {
         get
         {
-            try { return _process is not null && _process.HasExited ? _process.ExitCode : null; }
+            try { return _readable && _process is not null && _process.HasExited ? _process.ExitCode : null; }
             catch { return null; }
         }
     }

@@ -58,11 +58,16 @@ public sealed class ProtectedFileDataStore : IDataStore
         foreach (string file in Directory.GetFiles(folder))
         {
             if (file.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) continue;
-            byte[] bytes = File.ReadAllBytes(file);
-            // A plain file is JSON text; protected bytes never parse as JSON.
-            try { using (JsonDocument.Parse(bytes)) { } }
-            catch (JsonException) { continue; }
-            WriteProtected(file, Encoding.UTF8.GetString(bytes));
+            try
+            {
+                byte[] bytes = File.ReadAllBytes(file);
+                // A plain file is JSON text; protected bytes never parse as JSON.
+                try { using (JsonDocument.Parse(bytes)) { } }
+                catch (JsonException) { continue; }
+                WriteProtected(file, Encoding.UTF8.GetString(bytes));
+            }
+            catch (IOException) { /* in use or unreadable: the next connect tries again */ }
+            catch (UnauthorizedAccessException) { }
         }
     }
 

@@ -59,7 +59,7 @@ public static class UneekorLauncherClient
 
     /// <summary>True when the Launcher shows its 'Third-party Searching' page, waiting for GSPro.</summary>
     public static async Task<bool> IsWaitingForThirdPartyAsync(int cdpPort) =>
-        (await PageTextAsync(cdpPort))?.Contains("Third-party Searching", StringComparison.OrdinalIgnoreCase) == true;
+        (await PageTextAsync(cdpPort, int.MaxValue))?.Contains("Third-party Searching", StringComparison.OrdinalIgnoreCase) == true;
 
     /// <summary>
     /// Ends the Launcher's session with its Exit button and waits for it to return to the tile
@@ -84,8 +84,8 @@ public static class UneekorLauncherClient
     }
 
     /// <summary>
-    /// Restarts the Launcher with <paramref name="launchScript"/> (which starts it with its
-    /// debug port) and waits for the port to answer again.
+    /// Restarts the Launcher with <paramref name="launchScript"/> (which starts it again with
+    /// the debug port it was configured with) and waits for the port to answer again.
     /// </summary>
     public static async Task<(bool, string)> RecycleLauncherAsync(int cdpPort, string launchScript)
     {
@@ -102,6 +102,7 @@ public static class UneekorLauncherClient
                 CreateNoWindow = true,
             });
             script?.WaitForExit((int)RecycleBudget.TotalMilliseconds);
+            if (script is { HasExited: true, ExitCode: not 0 }) return (false, $"launch script exited {script.ExitCode}");
         }
         catch (Exception ex) { return (false, "launch script failed: " + ex.Message); }
 
@@ -127,13 +128,13 @@ public static class UneekorLauncherClient
             : "Uneekor Launcher processes:\n" + string.Join("\n", lines);
     }
 
-    /// <summary>The page's visible text, whitespace collapsed and shortened for a log line.</summary>
-    internal static async Task<string?> PageTextAsync(int cdpPort)
+    /// <summary>The page's visible text, whitespace collapsed and shortened to <paramref name="max"/> for a log line.</summary>
+    internal static async Task<string?> PageTextAsync(int cdpPort, int max = 300)
     {
         var text = await EvaluateAsync(cdpPort, "document.body ? document.body.innerText : ''");
         if (text is null) return null;
         text = string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-        return text.Length > 300 ? text[..300] + "…" : text;
+        return text.Length > max ? text[..max] + "…" : text;
     }
 
     private static bool IsHome(string location) => location.StartsWith(HomeRoute, StringComparison.OrdinalIgnoreCase);
@@ -194,6 +195,8 @@ public static class UneekorLauncherClient
                 var message = await Cdp.ReceiveAsync(ws, cts.Token);
                 if (message is null) return null;
                 if ((int?)message["id"] != 1) continue;
+                // A protocol error or a script exception is no answer, not an empty one.
+                if (message["error"] is not null || message["result"]?["exceptionDetails"] is not null) return null;
                 var value = message["result"]?["result"]?["value"];
                 try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", cts.Token); } catch { }
                 return value is null ? "" : value.GetValueKind() == JsonValueKind.String ? (string?)value : value.ToJsonString();

@@ -213,6 +213,7 @@ public class BookingSyncTests : IDisposable
 
         ProtectedFileDataStore.MigrateFolder(folder);
 
+        Assert.Equal("{}", File.ReadAllText(Path.Combine(folder, "half-written.tmp")));
         string[] files = Directory.GetFiles(folder).Where(f => !f.EndsWith(".tmp")).ToArray();
         Assert.DoesNotContain("plain-access", File.ReadAllText(Assert.Single(files)));
         var store = new ProtectedFileDataStore(folder);

@@ -109,6 +109,8 @@ public class LaunchTests : IDisposable
         SessionAppLauncher.LaunchForSession(Config("Uneekor3rdParty", port));
 
         Assert.True(SessionAppLauncher.LaunchMonitorNotReady);
+        // What the Launcher logged after the click reaches the failure through its diagnostics.
+        Assert.Contains(ActivityLog.ReadRecent(20), e => e.Message.Contains("console.error: Device Not Ready"));
         Assert.False(SessionAppLauncher.IsSessionAppRunning());
         var now = DateTime.UtcNow;
         Assert.Equal(StandbyDecision.NeedsAssistance,
