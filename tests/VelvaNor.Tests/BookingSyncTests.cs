@@ -116,6 +116,19 @@ public class BookingSyncTests : IDisposable
     }
 
     [Fact]
+    public async Task Pass_ReadsEveryPage_OfALongCalendar()
+    {
+        // The sync asks for 250 entries a page.
+        WriteCalendar(Bay, Enumerable.Range(1, 260).Select(i => Entry("p" + i, "Booking", i)).ToArray());
+        using CalendarPoller poller = await PollerAsync(Bay);
+
+        await poller.PollOnceAsync();
+
+        Assert.Equal(260, AppConfig.Load().CalendarLastSyncEventCount);
+        Assert.Equal("p260", Assert.Single(CustomerDatabase.GetMyBayEventsStartingBetween(_now.AddHours(259.5), _now.AddHours(261))).GoogleEventId);
+    }
+
+    [Fact]
     public async Task EventRemovedFromTheCalendar_IsGoneAfterTheNextPass()
     {
         WriteCalendar(Bay, Entry("e1", "Jane - Bay 2", 2), Entry("e2", "Bob - Bay 2", 3));
