@@ -520,7 +520,7 @@ public partial class MainWindow : Window
     private void ShowInstructions()
     {
         bool pdf = string.Equals(_cfg.InstructionsMode, "pdf", StringComparison.OrdinalIgnoreCase);
-        string target = pdf ? ProgramPath(_cfg.InstructionsPdfPath) : WebAddress(_cfg.InstructionsUrl);
+        string target = pdf ? AppConfig.Absolute(_cfg.InstructionsPdfPath, AppContext.BaseDirectory) : WebAddress(_cfg.InstructionsUrl);
         InstructionsTarget.Text = target;
         ShowScreen("Instructions");
         if (Preview) return;
@@ -859,7 +859,7 @@ public partial class MainWindow : Window
     /// <summary>The screen's picture when it uses one and it loads, else its colour, else the theme background.</summary>
     private void Backdrop(bool usePicture, string picture, string colour)
     {
-        if (usePicture && Picture(DataPath(picture)) is { } image)
+        if (usePicture && Picture(AppConfig.Absolute(picture, AppConfig.DataFolder)) is { } image)
             MainGrid.Background = new ImageBrush(image) { Stretch = Stretch.UniformToFill };
         else if (ConfigValidation.IsHexColour(colour))
             MainGrid.Background = ThemeManager.Brush(colour, "#000000");
@@ -882,21 +882,6 @@ public partial class MainWindow : Window
             return image;
         }
         catch { return null; }
-    }
-
-    /// <summary>A background picture: rooted, or under %ProgramData%\VelvaNor.</summary>
-    private static string DataPath(string raw)
-    {
-        string p = (raw ?? "").Trim();
-        return p.Length == 0 || Path.IsPathRooted(p) ? p
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelvaNor", p);
-    }
-
-    /// <summary>The instructions PDF: rooted, or under the program folder.</summary>
-    private static string ProgramPath(string raw)
-    {
-        string p = (raw ?? "").Trim();
-        return p.Length == 0 || Path.IsPathRooted(p) ? p : Path.Combine(AppContext.BaseDirectory, p);
     }
 
     /// <summary>The instructions page, with https:// added when it has no scheme.</summary>

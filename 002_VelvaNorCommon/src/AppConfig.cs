@@ -205,7 +205,8 @@ public sealed class AppConfig
     public string IdleTitleColor { get; set; } = "";
     public string IdleSubtitleColor { get; set; } = "";
 
-    private static string DataFolder => Path.Combine(
+    /// <summary>%ProgramData%\VelvaNor, where every machine-wide file lives.</summary>
+    internal static string DataFolder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelvaNor");
 
     public static string GetConfigFilePath() => Path.Combine(DataFolder, "config.json");
@@ -324,7 +325,8 @@ public sealed class AppConfig
     /// <summary>The intro video (localVideoPath): rooted, or under %ProgramData%\VelvaNor.</summary>
     public string GetAbsoluteVideoPath() => Absolute(LocalVideoPath, DataFolder);
 
-    private static string Absolute(string? raw, string folder)
+    /// <summary><paramref name="raw"/> trimmed: empty or rooted as it is, otherwise under <paramref name="folder"/>.</summary>
+    internal static string Absolute(string? raw, string folder)
     {
         string p = (raw ?? "").Trim();
         return p.Length == 0 || Path.IsPathRooted(p) ? p : Path.Combine(folder, p);
