@@ -9,7 +9,7 @@ namespace VelvaNor.Locker
 {
     /// <summary>
     /// App-specific logic layered onto the generated partial. The partial's
-    /// InitializeComponent loads App.xaml, whose StartupUri opens MainWindow.
+    /// InitializeComponent loads App.xaml; OnStartup sets the StartupUri that opens MainWindow.
     /// </summary>
     public partial class App : System.Windows.Application
     {
@@ -39,9 +39,6 @@ namespace VelvaNor.Locker
 
         protected override void OnStartup(System.Windows.StartupEventArgs e)
         {
-            // The lock window opens only past the modes below; each of them exits without it.
-            Uri? startupUri = StartupUri;
-            StartupUri = null;
             // Scriptable config command line, handled by ConfigCli; exits when
             // it applies.
             {
@@ -194,7 +191,10 @@ namespace VelvaNor.Locker
                 return;
             }
 
-            StartupUri = startupUri;
+            // The lock window opens only past the modes above, each of which exits without it: WPF
+            // loads the StartupUri after OnStartup even when Shutdown was called. The URI names the
+            // resource MainWindow's BAML is stored under.
+            StartupUri = new Uri("/VelvaNor.Locker;component/src/mainwindow.xaml", UriKind.Relative);
             StartWakeListener();
             base.OnStartup(e);
         }
