@@ -9,8 +9,9 @@ namespace VelvaNor.Common;
 /// The bay's settings: %ProgramData%\VelvaNor\config.json, camelCase JSON inside the
 /// <see cref="ConfigProtection"/> envelope. Every part of VelvaNor reads its settings here.
 ///
-/// Load never returns null. A file that cannot be read gives defaults marked
-/// <see cref="IsUnreadableFallback"/>, with config.* rows in the activity log, and
+/// Load never returns null. A file that cannot be read, or a plain-text config.json once this
+/// PC's settings are encrypted, gives defaults marked <see cref="IsUnreadableFallback"/>,
+/// with config.* rows in the activity log, and
 /// <see cref="Save"/> refuses such an object so it can never write defaults over the file.
 /// </summary>
 public sealed class AppConfig
@@ -134,6 +135,7 @@ public sealed class AppConfig
     public bool ShowTutorialButton { get; set; }
     public bool AutoPlayIntroForNewCustomers { get; set; }
     public string LocalVideoPath { get; set; } = "";
+    public string VideoUrl { get; set; } = "";
     public bool InstructionsEnabled { get; set; }
     public bool ShowInstructionsButton { get; set; }
     /// <summary>pdf, or anything else for a web page.</summary>
@@ -216,6 +218,8 @@ public sealed class AppConfig
     /// <summary>
     /// Reads <paramref name="path"/>. A plain-text file, or one whose credentials were still
     /// plain, is saved back (encrypted, hashed) at once. A missing file gives the defaults.
+    /// On the real config path a plain-text file is taken only on a PC whose settings were
+    /// never encrypted (no marker, no config.lastgood); otherwise it is refused as unreadable.
     /// </summary>
     public static AppConfig LoadFrom(string path) => LoadFrom(path, readOnly: false);
 
@@ -232,6 +236,11 @@ public sealed class AppConfig
         }
         if (kind == ConfigProtection.Kind.Invalid)
             return Fallback(path, readOnly, "config.unreadable", $"{path}: {error}.");
+        if (kind == ConfigProtection.Kind.Plaintext
+            && string.Equals(Path.GetFullPath(path), Path.GetFullPath(GetConfigFilePath()), StringComparison.OrdinalIgnoreCase)
+            && (EncryptionMarker.IsSet(path) || File.Exists(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, "config.lastgood"))))
+            return Fallback(path, readOnly, "config.plaintext_refused",
+                $"{path} is plain text, but this PC's settings are encrypted (marker or config.lastgood).");
 
         AppConfig? cfg;
         try { cfg = JsonSerializer.Deserialize<AppConfig>(json!, JsonOptions); }

@@ -16,18 +16,12 @@ public class BookingSyncTests : IDisposable
 {
     private const string Bay = "bay2@calendar.test";
     private readonly string _calendars = Directory.CreateTempSubdirectory("velvanor-calendars-").FullName;
-    private readonly Dictionary<string, byte[]?> _savedConfig = new();
+    private readonly RealConfigFiles _realConfig = new();
     private readonly DateTime _now = DateTime.UtcNow;
 
     public BookingSyncTests()
     {
         Environment.SetEnvironmentVariable("VELVANOR_CALENDAR_DIR", _calendars);
-        string folder = Path.GetDirectoryName(AppConfig.GetConfigFilePath())!;
-        foreach (string name in new[] { "config.json", "config.lastgood" })
-        {
-            string path = Path.Combine(folder, name);
-            _savedConfig[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-        }
         GoogleCalendarService.DeleteTokens();
         ClearCustomerDatabase();
     }
@@ -35,11 +29,7 @@ public class BookingSyncTests : IDisposable
     public void Dispose()
     {
         GoogleCalendarService.DeleteTokens();
-        foreach ((string path, byte[]? bytes) in _savedConfig)
-        {
-            if (bytes == null) File.Delete(path);
-            else File.WriteAllBytes(path, bytes);
-        }
+        _realConfig.Dispose();
         Directory.Delete(_calendars, true);
     }
 

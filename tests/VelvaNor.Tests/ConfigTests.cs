@@ -63,6 +63,30 @@ public class ConfigTests : IDisposable
         var cfg = AppConfig.LoadFrom(ConfigPath);
         Assert.True(Credentials.Verify(cfg.UnlockCode, "4321"));
         Assert.NotEqual("4321", cfg.UnlockCode);
+
+        // A bay's first start: on the real path, with no config.lastgood and no marker yet, a
+        // plain file is taken and encrypted too.
+        using var real = new RealConfigFiles();
+        File.WriteAllText(AppConfig.GetConfigFilePath(), """{"myBayTitleName":"Bay 7"}""");
+        Assert.Equal(ConfigCli.Ok, ConfigCli.TryRun(new[] { "--config-migrate" }, TextWriter.Null, TextWriter.Null));
+        Assert.True(ConfigProtection.FileLooksEncrypted(AppConfig.GetConfigFilePath()));
+        Assert.Equal("Bay 7", AppConfig.Load().MyBayTitleName);
+    }
+
+    [Fact]
+    public void PlainFile_WrittenOverTheEncryptedSettings_IsRefused_AndLeftAsItIs()
+    {
+        using var real = new RealConfigFiles();
+        AppConfig.Load().Save("test");
+        const string plain = """{"isActivated": true}""";
+        File.WriteAllText(AppConfig.GetConfigFilePath(), plain);
+
+        var cfg = AppConfig.Load();
+
+        Assert.True(cfg.IsUnreadableFallback);
+        Assert.False(cfg.IsActivated);
+        Assert.Equal(plain, File.ReadAllText(AppConfig.GetConfigFilePath()));
+        Assert.Contains(ActivityLog.ReadRecent(20), e => e.EventType == "config.plaintext_refused");
     }
 
     [Fact]

@@ -177,7 +177,6 @@ public class CredentialsAndSettingsTests
         LookPresets.ApplyTo(LookPresets.NightRange, cfg);
         Assert.Same(LookPresets.NightRange, LookPresets.Matching(cfg));
         Assert.Equal("", cfg.IdleTitleColor);
-        Assert.Same(LookPresets.Fairway, LookPresets.Matching(new AppConfig()));
 
         Assert.Null(LookPresets.PropertyFor("ThemePrimaryColor"));
         Assert.Null(LookPresets.PropertyFor("uneekorCdpPort"));

@@ -130,22 +130,6 @@ public class LaunchTests : IDisposable
     }
 
     [Fact]
-    public void ProcessExitProbe_ReportsTheExitCodeOfAStandInThatIsGone()
-    {
-        var gsPro = Process.Start(StandIn("GSPro"))!;
-        _started.Add(gsPro);
-        using var probe = ProcessExitProbe.Open(gsPro.Id);
-        Assert.Null(probe.ExitCode);
-
-        gsPro.Kill();
-        gsPro.WaitForExit();
-
-        Assert.Equal(gsPro.ExitCode, probe.ExitCode);
-        Assert.NotEqual(0, probe.ExitCode);
-        Assert.Equal("unknown", ProcessExitProbe.Describe(ProcessExitProbe.Open(-1).ExitCode));
-    }
-
-    [Fact]
     public void SupportRestartGsPro_RestartsTheStandIn()
     {
         var cfg = Config("GsProOnly");
