@@ -38,7 +38,7 @@ public partial class MainWindow : Window
     private SupportOverlayWindow? _support;
     private int _ticks;
 
-    // The booking on the Welcome screen, and the session's clock.
+    // The booking on the Welcome screen (during its session, the entry of its chain that is on), and the session's clock.
     private UpcomingEvent? _booking;
     private DateTime _welcomeEndUtc;
     private (string First, string Last) _golfer;
@@ -237,7 +237,8 @@ public partial class MainWindow : Window
     {
         // Every half minute, and once more at the end, the end is read again: a back-to-back
         // entry carries a booking on, and a booking landing shortens a member's time to keep
-        // the gap before it.
+        // the gap before it. A booking's chain is read on from the entry that is on now, as the
+        // sync deletes entries an hour after they end; one starting at the end is the next booking.
         if (_ticks % 30 == 0 || end <= now)
         {
             DateTime moved = end;
@@ -248,6 +249,7 @@ public partial class MainWindow : Window
             }
             else if (_booking is not null)
             {
+                if (ActiveBooking() is { } on && on.StartTime < end) _booking = on;
                 moved = ChainEnd(_booking, end);
             }
             if (moved != end)
@@ -295,8 +297,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Ends the session: closes what it started when the settings say so, stops the watchers,
-    /// hides the overlays, and covers the screen again.
+    /// Ends the session: closes what it started when the settings say so (in bookings mode the
+    /// watched program too), stops the watchers, hides the overlays, and covers the screen again.
     /// </summary>
     private void EndSession()
     {
@@ -322,6 +324,22 @@ public partial class MainWindow : Window
                     else SessionAppLauncher.StopForSession(cfg);
                 }
                 catch (Exception ex) { Log("session.stop", "The session apps did not stop: " + ex.Message, Severity.Error); }
+            });
+        }
+        string watched = (_cfg.MonitoredProcessName ?? "").Trim();
+        if (BookingMode && _cfg.CloseSimulatorAtSessionEnd && watched.Length > 0)
+        {
+            Task.Run(() =>
+            {
+                foreach (var process in Process.GetProcessesByName(watched))
+                {
+                    try
+                    {
+                        process.Kill(entireProcessTree: true);
+                        Log("session.stop", $"{watched} (pid {process.Id}) closed at the session's end", Severity.Info);
+                    }
+                    catch (Exception ex) { Log("session.stop", $"{watched} did not close: " + ex.Message, Severity.Error); }
+                }
             });
         }
         _launched = false;
@@ -353,8 +371,12 @@ public partial class MainWindow : Window
             switch (_screen)
             {
                 case "Idle":
+                case "MemberPhone":
+                case "MemberTime":
+                case "MemberTimeBooked":
+                    // Idle and the member screens give way to a booking that is on.
                     if (now >= _toastUntilUtc) WalkInToast.Visibility = Visibility.Collapsed;
-                    if (_ticks % 5 == 0 && ActiveBooking() is { } booking) ShowWelcome(booking, ChainEnd(booking, booking.EndTime));
+                    if (!_sessionActive && _ticks % 5 == 0 && ActiveBooking() is { } booking) ShowWelcome(booking, ChainEnd(booking, booking.EndTime));
                     break;
                 case "Welcome":
                     // A booking nobody started is over at its end.
