@@ -38,7 +38,8 @@ public partial class MainWindow : Window
     private SupportOverlayWindow? _support;
     private int _ticks;
 
-    // The booking on the Welcome screen (during its session, the entry of its chain that is on), and the session's clock.
+    // The booking on the Welcome screen (during its session, the entry of its chain that is on),
+    // and the session's clock.
     private UpcomingEvent? _booking;
     private DateTime _welcomeEndUtc;
     private (string First, string Last) _golfer;
