@@ -238,7 +238,7 @@ public sealed class AppConfig
             return Fallback(path, readOnly, "config.unreadable", $"{path}: {error}.");
         if (kind == ConfigProtection.Kind.Plaintext
             && string.Equals(Path.GetFullPath(path), Path.GetFullPath(GetConfigFilePath()), StringComparison.OrdinalIgnoreCase)
-            && (EncryptionMarker.IsSet(path) || File.Exists(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, "config.lastgood"))))
+            && (EncryptionMarker.IsSet(path) || File.Exists(LastGoodPath(path))))
             return Fallback(path, readOnly, "config.plaintext_refused",
                 $"{path} is plain text, but this PC's settings are encrypted (marker or config.lastgood).");
 
@@ -262,6 +262,10 @@ public sealed class AppConfig
         }
         return cfg;
     }
+
+    /// <summary>config.lastgood beside <paramref name="path"/>: the copy each save keeps, which also marks the bay encrypted.</summary>
+    private static string LastGoodPath(string path) =>
+        Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, "config.lastgood");
 
     private static AppConfig Fallback(string path, bool readOnly, string eventType, string message)
     {
@@ -311,7 +315,7 @@ public sealed class AppConfig
             string tmp = path + ".tmp";
             File.WriteAllText(tmp, ConfigProtection.Wrap(json));
             File.Move(tmp, path, overwrite: true);
-            File.Copy(path, Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, "config.lastgood"), overwrite: true);
+            File.Copy(path, LastGoodPath(path), overwrite: true);
             EncryptionMarker.Set(path);
 
             List<string> changed = ConfigSaveAudit.ChangedFields(oldJson, json);
