@@ -396,14 +396,16 @@ public class CustomerDatabase
     {
         long id = c.Id;
         // A new customer is created or matched through the event path first so the duplicate
-        // matching rules apply. The UPDATE below then overwrites every field with the dialog
-        // values, including blanks.
+        // matching rules apply. The UPDATE below then overwrites every field of an edited or newly
+        // created row with the dialog values, including blanks; a matched row keeps its own, as
+        // it may be a different customer of the same name.
+        bool matched = id <= 0 && FindCustomer(c.Email, c.Phone, c.FirstName, c.LastName) != null;
         if (id <= 0)
             id = UpsertCustomerFromEvent(c.Email, c.Phone, c.FirstName, c.LastName,
                 source: string.IsNullOrEmpty(c.Source) ? "manual" : c.Source);
         // If nothing was created (no email and no phone), the UPDATE is skipped and the 0 is
         // passed back to the caller.
-        if (id <= 0) return id;
+        if (id <= 0 || matched) return id;
 
         using var connection = new SqliteConnection(ConnectionString);
         connection.Open();
@@ -414,9 +416,8 @@ public class CustomerDatabase
                    first_name = $first, last_name = $last,
                    notes = $notes, times_arrived = $visits
              WHERE id = $id;";
-        // Unlike the event path, this stores the email exactly as given, without trimming or
-        // lowercasing.
-        cmd.Parameters.AddWithValue("$email", c.Email ?? "");
+        // Trimmed and lowercased as the event path stores it, so the email lookup finds it.
+        cmd.Parameters.AddWithValue("$email", (c.Email ?? "").Trim().ToLowerInvariant());
         cmd.Parameters.AddWithValue("$phone", c.Phone ?? "");
         cmd.Parameters.AddWithValue("$pn", PhoneHelper.Normalize(c.Phone));
         cmd.Parameters.AddWithValue("$first", c.FirstName ?? "");

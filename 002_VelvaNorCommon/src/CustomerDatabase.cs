@@ -406,6 +406,9 @@ public class CustomerDatabase
     public static long UpsertCustomerManual(Customer c)
     {
         long id = c.Id;
+        // A new customer that matches an existing row is merged as an event is (blanks filled in)
+        // and not overwritten below: the match may be a different customer of the same name.
+        bool matched = id <= 0 && FindCustomer(c.Email, c.Phone, c.FirstName, c.LastName) != null;
         if (id <= 0)
         {
             // Delegates to UpsertCustomerFromEvent which handles email/phone dedup.
@@ -414,8 +417,8 @@ public class CustomerDatabase
         }
 
         // If the delegated upsert created nothing (no email and no phone), nothing is written and
-        // 0 is returned.
-        if (id <= 0) return id;
+        // 0 is returned; a matched row is returned as the event upsert left it.
+        if (id <= 0 || matched) return id;
 
         using var conn = new SqliteConnection(ConnectionString);
         conn.Open();

@@ -38,6 +38,17 @@ public class CustomerDatabaseTests
     }
 
     [Fact]
+    public void ManualUpsert_OfANewCustomerMatchedByName_KeepsTheExistingCustomersData()
+    {
+        long id = Add("Jane", "Doe", "555-010-7000", "jane.doe@example.com", visits: 5);
+
+        Assert.Equal(id, Add("Jane", "Doe", email: "jane.other@example.com"));
+
+        var kept = CustomerDatabase.GetCustomerByEmail("jane.doe@example.com");
+        Assert.Equal((id, "555-010-7000", 5), (kept?.Id, kept?.Phone, kept?.TimesArrived));
+    }
+
+    [Fact]
     public void Delete_RemovesOnlyThatCustomer()
     {
         long gone = Add("Ann", "Lee", "555-010-3000");
