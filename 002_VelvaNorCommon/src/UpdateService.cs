@@ -30,9 +30,10 @@ public sealed class UpdateService
 
     /// <summary>The result of the install script. Outside WorkDir on
     /// purpose: that folder is deleted at the start of every download, and the result must
-    /// outlive the process that wrote it.</summary>
+    /// outlive the process that wrote it. In the user's own folder, so that the unelevated
+    /// monitor may delete what the elevated script wrote.</summary>
     public static string ResultPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "VelvaNor", "update-result.txt");
     public static string WorkDir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
