@@ -322,6 +322,7 @@ public static class SessionAppLauncher
             }
             results.Add("GSPro stopped");
 
+            LaunchMonitorNotReady = false; // re-learned by the start that follows
             LaunchSimulatorOnly(config);
 
             bool came = WaitForSessionApp(BackBudget);

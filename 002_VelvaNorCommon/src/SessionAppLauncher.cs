@@ -78,8 +78,8 @@ public static class SessionAppLauncher
         // Serialized through SessionGate so a start and a stop can never overlap.
         lock (SessionGate)
         {
-            // Only ClickUneekorTile sets this to true. Stop and restart flows never clear it, so
-            // after check-out it still describes the last start.
+            // Only ClickUneekorTile sets this to true. Stop flows never clear it, so after
+            // check-out it still describes the last start or GSPro restart.
             LaunchMonitorNotReady = false; // re-learned by the start that follows
             LaunchForSessionCore(config);
         }
@@ -401,6 +401,7 @@ public static class SessionAppLauncher
 
             // LaunchSimulatorOnly does not report success, so whether GSPro came back is judged
             // only by its process appearing within BackBudget.
+            LaunchMonitorNotReady = false; // re-learned by the start that follows
             LaunchSimulatorOnly(config);
             var back = WaitForSessionApp(BackBudget);
             steps.Add(back ? "GSPro came back" : $"GSPro did not come back within {BackBudget.TotalSeconds:0}s");
@@ -534,7 +535,7 @@ public static class SessionAppLauncher
                     FileName = path,
                     WorkingDirectory = Path.GetDirectoryName(path) ?? "",
                     UseShellExecute = true,
-                });
+                })?.Dispose();
 
                 // Confirm the connector is still running a few seconds later.
                 var settleUntil = DateTime.UtcNow + TimeSpan.FromSeconds(5);
@@ -577,6 +578,7 @@ public static class SessionAppLauncher
             {
                 foreach (var process in Process.GetProcessesByName(name))
                 {
+                    using var _ = process;
                     try { process.Kill(entireProcessTree: true); killed++; }
                     catch { /* already gone */ }
                 }
@@ -722,6 +724,7 @@ public static class SessionAppLauncher
         var results = new List<string>();
         foreach (var process in running)
         {
+            using var _ = process;
             try
             {
                 // CloseMainWindow returns false when the close message could not be posted.
@@ -752,6 +755,7 @@ public static class SessionAppLauncher
         // go into the returned text, and the method reports through its string.
         foreach (var process in Process.GetProcessesByName(processName))
         {
+            using var _ = process;
             try { process.Kill(entireProcessTree: true); results.Add($"pid {process.Id} did not exit in {wait.TotalSeconds:0}s — terminated"); }
             catch (Exception ex) { results.Add($"pid {process.Id} terminate failed: {ex.Message}"); }
         }
@@ -803,8 +807,8 @@ public static class SessionAppLauncher
             ActivityLog.Write("session.launch", "Attempt 1: " + firstFailure, Severity.Warn);
 
             // Restarting the Launcher cannot switch the launch monitor on, so this case ends the
-            // attempt without the second try. The flag stays set until the next LaunchForSession
-            // or LaunchAdvancedForSession clears it. Stops and restarts never reset it.
+            // attempt without the second try. The flag stays set until the next LaunchForSession,
+            // LaunchAdvancedForSession or GSPro restart clears it. Stops never reset it.
             if (firstFailure.Contains("Device Not Ready", StringComparison.OrdinalIgnoreCase))
             {
                 LaunchMonitorNotReady = true;
@@ -1027,7 +1031,7 @@ public static class SessionAppLauncher
                 Arguments = args ?? "",
                 WorkingDirectory = Path.GetDirectoryName(exePath) ?? "",
                 UseShellExecute = true,
-            });
+            })?.Dispose();
             ActivityLog.Write("session.launch", label + " launched: " + exePath, Severity.Info);
         }
         catch (Exception ex)
