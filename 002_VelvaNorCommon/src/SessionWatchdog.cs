@@ -104,12 +104,16 @@ public sealed class SessionWatchdog : IDisposable
         _stopped = true;
         try { _timer?.Dispose(); } catch { }
         _timer = null;
-        foreach (var byProcess in _probes.Values)
-            foreach (var probe in byProcess.Values)
-            {
-                try { probe.Dispose(); } catch { }
-            }
-        _probes.Clear();
+        // Under the lock a tick's Observe holds, so no probe is opened after this clear.
+        lock (_probes)
+        {
+            foreach (var byProcess in _probes.Values)
+                foreach (var probe in byProcess.Values)
+                {
+                    try { probe.Dispose(); } catch { }
+                }
+            _probes.Clear();
+        }
     }
 
     public void Dispose() => Stop();
@@ -127,7 +131,12 @@ public sealed class SessionWatchdog : IDisposable
             if (SessionAppLauncher.IsBusy) return;
 
             var now = DateTime.UtcNow;
-            var observations = Observe();
+            List<ComponentObservation> observations;
+            lock (_probes)
+            {
+                if (_stopped) return;
+                observations = Observe();
+            }
 
             // A process that is back is healthy again; its next window is a new "since".
             foreach (var o in observations)
