@@ -88,8 +88,9 @@ public static class SettingsProfile
     /// bay's value, and keys this build does not know are ignored.
     /// </summary>
     /// <exception cref="System.IO.InvalidDataException">
-    /// The profile is not valid JSON, has no settings section, or was written by a newer
-    /// build (<c>profileVersion</c> above <see cref="CurrentProfileVersion"/>).
+    /// The profile is not a valid JSON object, has no settings section or a setting of the
+    /// wrong type, or was written by a newer build (<c>profileVersion</c> above
+    /// <see cref="CurrentProfileVersion"/>).
     /// </exception>
     public static AppConfig Apply(string profileJson, AppConfig local)
     {
@@ -99,7 +100,7 @@ public static class SettingsProfile
         JsonObject envelope;
         try
         {
-            envelope = JsonNode.Parse(profileJson)?.AsObject()
+            envelope = JsonNode.Parse(profileJson) as JsonObject
                 ?? throw new InvalidDataException("Profile file is not a JSON object.");
         }
         catch (JsonException e)
@@ -135,7 +136,14 @@ public static class SettingsProfile
         }
 
         // A new AppConfig is built from the merged JSON, and local is left untouched.
-        return JsonSerializer.Deserialize<AppConfig>(node.ToJsonString(JsonOptions), JsonOptions)
-            ?? throw new InvalidDataException("Merged settings could not be read back.");
+        try
+        {
+            return JsonSerializer.Deserialize<AppConfig>(node.ToJsonString(JsonOptions), JsonOptions)
+                ?? throw new InvalidDataException("Merged settings could not be read back.");
+        }
+        catch (JsonException e)
+        {
+            throw new InvalidDataException($"Profile file has a setting of the wrong type: {e.Message}", e);
+        }
     }
 }

@@ -127,7 +127,7 @@ public static class SettingsProfile
             throw new ArgumentException("Profile file is empty.", nameof(profileJson));
 
         JsonObject profile;
-        try { profile = JsonNode.Parse(profileJson)?.AsObject() ?? throw new InvalidDataException("Profile file is not a JSON object."); }
+        try { profile = JsonNode.Parse(profileJson) as JsonObject ?? throw new InvalidDataException("Profile file is not a JSON object."); }
         catch (JsonException ex)
         {
             throw new InvalidDataException("Profile file is not valid JSON: " + ex.Message, ex);
@@ -163,7 +163,16 @@ public static class SettingsProfile
             merged[key] = value?.DeepClone();
         }
 
-        return JsonSerializer.Deserialize<AppConfig>(merged.ToJsonString(JsonOptions), JsonOptions)
-            ?? throw new InvalidDataException("Merged settings could not be read back.");
+        // A value of the wrong type, such as a hand-edited null for a number, is reported like
+        // content that fails to parse.
+        try
+        {
+            return JsonSerializer.Deserialize<AppConfig>(merged.ToJsonString(JsonOptions), JsonOptions)
+                ?? throw new InvalidDataException("Merged settings could not be read back.");
+        }
+        catch (JsonException ex)
+        {
+            throw new InvalidDataException("Profile file has a setting of the wrong type: " + ex.Message, ex);
+        }
     }
 }
