@@ -152,11 +152,20 @@ public class CalendarPoller : IDisposable
     /// and at least a week forward. Returns the number of events read.</summary>
     public async Task<int> ManualSyncAsync(int lookbackDays)
     {
-        using CancellationTokenSource cts = new(PollTimeout);
-        // For example, lookbackDays 0 becomes 1 day, and a configured lookahead of 3 days becomes
-        // 7.
-        return await DoPollAsync(TimeSpan.FromDays(Math.Max(1, lookbackDays)),
-            TimeSpan.FromDays(Math.Max(_config.CalendarPollLookaheadDays, 7)), cts.Token);
+        // Waits for a background pass to finish, so the two never overlap on the same client.
+        while (Interlocked.Exchange(ref _polling, 1) == 1) await Task.Delay(250);
+        try
+        {
+            using CancellationTokenSource cts = new(PollTimeout);
+            // For example, lookbackDays 0 becomes 1 day, and a configured lookahead of 3 days
+            // becomes 7.
+            return await DoPollAsync(TimeSpan.FromDays(Math.Max(1, lookbackDays)),
+                TimeSpan.FromDays(Math.Max(_config.CalendarPollLookaheadDays, 7)), cts.Token);
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _polling, 0);
+        }
     }
 
     private async Task<int> DoPollAsync(TimeSpan lookback, TimeSpan lookahead, CancellationToken ct)
@@ -211,6 +220,7 @@ public class CalendarPoller : IDisposable
             if (!await _gcal.EnsureConnectedAsync(ct))
             {
                 string why = string.IsNullOrEmpty(_gcal.LastConnectError) ? "not connected" : _gcal.LastConnectError;
+                _gcal.Dispose();
                 _gcal = null;
                 SaveSyncStatus("error: " + why);
                 return 0;
