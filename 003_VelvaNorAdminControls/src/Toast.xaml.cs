@@ -47,12 +47,14 @@ public partial class Toast : UserControl
             _activeByWindow[owner] = stack;
         }
 
-        // The slot is fixed when the notice is shown and does not move when earlier notices leave.
-        // With height 40, slot 2 sits 24 + 2·48 = 120 above the bottom-right corner's bottom
-        // offset.
-        var stackIndex = stack.Count;
+        // The slot is the lowest one no notice holds, fixed when the notice is shown; it does not
+        // move when earlier notices leave. With height 40, slot 2 sits 24 + 2·48 = 120 above the
+        // bottom-right corner's bottom offset.
+        var stackIndex = 0;
+        while (stack.Exists(p => (int)p.Tag == stackIndex)) stackIndex++;
         var popup = new Popup
         {
+            Tag = stackIndex,
             Placement = PlacementMode.Custom,
             PlacementTarget = owner,
             CustomPopupPlacementCallback = (size, target, _) =>
@@ -66,8 +68,7 @@ public partial class Toast : UserControl
             Child = toast,
             IsOpen = true,
         };
-        // The list is only pruned after the fade-out, so the count stays higher while notices are
-        // fading.
+        // The list is only pruned after the fade-out, so a fading notice keeps its slot.
         stack.Add(popup);
 
         var fadeIn = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220));
@@ -88,6 +89,8 @@ public partial class Toast : UserControl
             {
                 popup.IsOpen = false;
                 stack.Remove(popup);
+                // A window with no notice left is dropped, so a closed one is not kept alive.
+                if (stack.Count == 0) _activeByWindow.Remove(owner);
             };
             toast.ToastBorder.BeginAnimation(OpacityProperty, fadeOut);
         };
