@@ -303,7 +303,8 @@ public partial class SupportOverlayWindow : Window
         PanelRoot.Visibility = Visibility.Visible;
         PanelText.Text = "Working on it…";
         PanelButtons.Visibility = Visibility.Visible;
-        PanelCancel.Visibility = Visibility.Visible;
+        // A started action cannot be cancelled, so no Cancel is offered while it works.
+        PanelCancel.Visibility = Visibility.Collapsed;
         PanelConfirm.Visibility = Visibility.Collapsed;
         PositionOnScreen();
 
