@@ -53,7 +53,7 @@ public static class FirstRunCredentials
         // Unlike the password, the code is trimmed: " 5678 " is accepted, and Apply trims it the
         // same way, so "5678" is what gets hashed.
         pin = (pin ?? "").Trim();
-        if (pin.Length != 4 || !pin.All(char.IsDigit)) return "The unlock code must be exactly 4 digits.";
+        if (pin.Length != 4 || !pin.All(char.IsAsciiDigit)) return "The unlock code must be exactly 4 digits.";
         if (pin == "1234") return "Choose a code other than the default 1234.";
         return null;
     }
