@@ -60,8 +60,8 @@ public static partial class MemberSessionPolicy
 
         // Steps stop at whichever comes first, the configured maximum or the cut-off; e.g. a 120
         // ceiling with 75 free minutes gives 30 and 60.
-        var ratcheted = Math.Min(ceiling, freeMinutes);
-        for (var minutes = StepMinutes; minutes <= ratcheted; minutes += StepMinutes)
+        var stepLimit = Math.Min(ceiling, freeMinutes);
+        for (var minutes = StepMinutes; minutes <= stepLimit; minutes += StepMinutes)
         {
             options.Add(new MemberTimeOption(minutes, nowUtc.AddMinutes(minutes), UntilNextBooking: false));
         }

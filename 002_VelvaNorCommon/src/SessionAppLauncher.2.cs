@@ -380,16 +380,16 @@ public static class SessionAppLauncher
             {
                 // RestartView takes SessionGate again. This is fine because the gate is re-entrant
                 // and this thread already holds it.
-                var (v, vd) = RestartView(config);
-                viewOk = v;
-                results.Add("VIEW: " + vd);
+                var (viewDone, viewDetail) = RestartView(config);
+                viewOk = viewDone;
+                results.Add("VIEW: " + viewDetail);
             }
 
-            var (g, gd) = RestartSessionApp(config);
-            results.Add("GSPro: " + gd);
+            var (appOk, appDetail) = RestartSessionApp(config);
+            results.Add("GSPro: " + appDetail);
             // A VIEW failure does not stop the GSPro restart. Both always run, and the result is
             // true only when both succeeded.
-            return (viewOk && g, string.Join(" | ", results));
+            return (viewOk && appOk, string.Join(" | ", results));
         }
     }
 
@@ -590,8 +590,8 @@ public static class SessionAppLauncher
             {
                 ActivityLog.Write("session.launch", $"Launcher parked on {parkedPage} from a previous session — " +
                     "returning it to the tile grid", Severity.Warn);
-                var (rok, rdet) = UneekorLauncherClient.StopSessionAsync(port).GetAwaiter().GetResult();
-                ActivityLog.Write("session.launch", "Return to tile grid: " + rdet, rok ? Severity.Info : Severity.Warn);
+                var (returned, returnDetail) = UneekorLauncherClient.StopSessionAsync(port).GetAwaiter().GetResult();
+                ActivityLog.Write("session.launch", "Return to tile grid: " + returnDetail, returned ? Severity.Info : Severity.Warn);
                 (tileReady, tileWhy) = UneekorLauncherClient.WaitForTileAsync(port, TileReadyBudget).GetAwaiter().GetResult();
             }
         }
@@ -754,8 +754,8 @@ public static class SessionAppLauncher
                 {
                     ActivityLog.Write("session.launch", $"Launcher parked on {page} from a previous session — " +
                         "returning it to the tile grid", Severity.Warn);
-                    var (rok, rdet) = UneekorLauncherClient.StopSessionAsync(port).GetAwaiter().GetResult();
-                    ActivityLog.Write("session.launch", "Return to tile grid: " + rdet, rok ? Severity.Info : Severity.Warn);
+                    var (returned, returnDetail) = UneekorLauncherClient.StopSessionAsync(port).GetAwaiter().GetResult();
+                    ActivityLog.Write("session.launch", "Return to tile grid: " + returnDetail, returned ? Severity.Info : Severity.Warn);
                     (tileReady, tileWhy) = UneekorLauncherClient.WaitForPracticeTileAsync(port, TileReadyBudget).GetAwaiter().GetResult();
                 }
             }

@@ -350,7 +350,7 @@ public static class SessionAppLauncher
             // Launcher call, so a GSPro that was forced closed leaves `ok` unchanged.
             if (!WaitForExit("GSPro", grace))
             {
-                var force = CloseGracefully("GSPro", TimeSpan.FromSeconds(20));
+                var gsProClose = CloseGracefully("GSPro", TimeSpan.FromSeconds(20));
                 // The connector is closed only when it is still running — it
                 // usually exits on its own with GSPro.
                 var connector = Process.GetProcessesByName("GSPconnect").Length == 0
@@ -358,7 +358,7 @@ public static class SessionAppLauncher
                     : " | " + CloseGracefully("GSPconnect", TimeSpan.FromSeconds(8));
                 // Worst case before this line is UneekorCloseGrace 15s + GSPro 20s + connector 8s
                 // = 43s.
-                detail += $" | GSPro still running {grace.TotalSeconds:0}s after Exit — {force}{connector}";
+                detail += $" | GSPro still running {grace.TotalSeconds:0}s after Exit — {gsProClose}{connector}";
             }
             ActivityLog.Write("session.stop",
                 ok ? "Uneekor session ended — " + detail : "Uneekor session end FAILED — " + detail,

@@ -46,12 +46,12 @@ public static class SetupChecklist
         // Deliberately does NOT default to Done. A new bay sits on the installer's
         // own default mode (Session), and a step that read Done by default would
         // mislead whoever just installed the bay.
-        bool mode = cfg.SetupModeConfirmed || calendarBay;
+        bool modeOk = cfg.SetupModeConfirmed || calendarBay;
         // A calendar bay passes without the flag: the installer default is Session, so a calendar
         // bay has already been moved off it.
         steps.Add(new SetupStep(
-            "mode", "Choose how golfers get on the bay", mode, "Dashboard",
-            mode
+            "mode", "Choose how golfers get on the bay", modeOk, "Dashboard",
+            modeOk
                 ? (calendarBay ? "They book online (Google Calendar)." : "Staff unlock it with a 4-digit code.")
                 : "This bay is still on the installer's default (staff unlock with a code). "
                   + "Confirm it or switch to bookings.",
@@ -86,10 +86,10 @@ public static class SetupChecklist
             // Null and whitespace-only names both count as unset. The trimmed name is shown with
             // ".exe" appended.
             string process = (cfg.MonitoredProcessName ?? "").Trim();
-            bool gsProSet = process.Length > 0;
+            bool programSet = process.Length > 0;
             steps.Add(new SetupStep(
-                "program", "Choose the program to watch", gsProSet, "KioskMode",
-                gsProSet
+                "program", "Choose the program to watch", programSet, "KioskMode",
+                programSet
                     ? $"The lock screen comes up when {process}.exe starts."
                     : "Without a program to watch, the lock screen never comes up.",
                 "kiosk.monitoredProcessName"));

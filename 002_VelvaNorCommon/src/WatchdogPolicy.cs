@@ -152,10 +152,10 @@ public sealed class WatchdogPolicy
             }
 
             // A repeat failure after a recent recovery escalates to restarting everything.
-            var jointFailure = _attempts.Any(a => a.Scope == name || a.Scope == "ALL");
+            var repeatFailure = _attempts.Any(a => a.Scope == name || a.Scope == "ALL");
             // Only one decision is made per evaluation. Other failing programs wait for a later
             // call.
-            return jointFailure
+            return repeatFailure
                 ? new WatchdogDecision(WatchdogAction.RestartAll, name, reason + ", and it already failed once recently")
                 : new WatchdogDecision(WatchdogAction.RestartComponent, name, reason);
         }
