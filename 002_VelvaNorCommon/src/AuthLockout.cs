@@ -302,7 +302,7 @@ public sealed class AuthLockoutStore
     /// Where a counter stands: how long it keeps anyone out, then how many
     /// lockouts it has reached, then how many failures it holds.
     /// </summary>
-    internal static (TimeSpan Left, int Lockouts, int Failures) Position(AuthLockoutState s, DateTime n)
-        => (AuthLockoutPolicy.Remaining(s, n), s.Lockouts, s.Failures);
+    internal static (TimeSpan Left, int Lockouts, int Failures) Position(AuthLockoutState s, DateTime nowUtc)
+        => (AuthLockoutPolicy.Remaining(s, nowUtc), s.Lockouts, s.Failures);
 
 }

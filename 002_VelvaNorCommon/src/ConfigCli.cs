@@ -34,17 +34,17 @@ public static class ConfigCli
             Array.FindIndex(args, c => string.Equals(c, flag, StringComparison.OrdinalIgnoreCase));
 
         // When several flags are given, get wins over dump, and dump over migrate.
-        int g = IndexOf("--config-get");
-        if (g >= 0)
+        int getIndex = IndexOf("--config-get");
+        if (getIndex >= 0)
         {
             // --config-get as the last argument is a usage error (exit 2).
-            if (g + 1 >= args.Length)
+            if (getIndex + 1 >= args.Length)
             {
                 stderr.WriteLine("usage: VelvaNor.exe --config-get <key>");
                 return Usage;
             }
             // The next argument is taken as the key even if it is another flag.
-            return Get(configPath, args[g + 1], stdout, stderr);
+            return Get(configPath, args[getIndex + 1], stdout, stderr);
         }
         if (IndexOf("--config-dump") >= 0) return Dump(configPath, stdout, stderr);
         if (IndexOf("--config-migrate") >= 0) return Migrate(configPath, stdout, stderr);

@@ -90,8 +90,8 @@ public class CustomerDatabase
         // Both unique indexes are partial. An email must be unique only when it is non-empty, and
         // phone_normalized plus both names must be unique only among rows with an empty email. A
         // conflicting INSERT throws instead of merging.
-        var cmd1 = conn.CreateCommand();
-        cmd1.CommandText = @"
+        var schemaCmd = conn.CreateCommand();
+        schemaCmd.CommandText = @"
             CREATE TABLE IF NOT EXISTS customers (
               id              INTEGER PRIMARY KEY AUTOINCREMENT,
               email           TEXT,
@@ -130,7 +130,7 @@ public class CustomerDatabase
             );
             CREATE INDEX IF NOT EXISTS idx_events_mybay_start ON upcoming_events(is_my_bay, start_time);
         ";
-        cmd1.ExecuteNonQuery();
+        schemaCmd.ExecuteNonQuery();
 
         // Migration: add attendee_phone column if missing
         try
@@ -196,8 +196,8 @@ public class CustomerDatabase
         catch { /* swallow — WAL is a perf optimization, non-essential */ }
 
         // Activity log, co-located with customers.db.
-        using var cmd3 = conn.CreateCommand();
-        cmd3.CommandText = @"
+        using var activityLogCmd = conn.CreateCommand();
+        activityLogCmd.CommandText = @"
                 CREATE TABLE IF NOT EXISTS activity_log (
                     id          INTEGER PRIMARY KEY AUTOINCREMENT,
                     ts_utc      TEXT    NOT NULL,
@@ -206,7 +206,7 @@ public class CustomerDatabase
                     severity    TEXT    NOT NULL DEFAULT 'info'
                 );
                 CREATE INDEX IF NOT EXISTS idx_activity_log_id_desc ON activity_log (id DESC);";
-        cmd3.ExecuteNonQuery();
+        activityLogCmd.ExecuteNonQuery();
     }
 
     // ── Customers ────────────────────────────────────────────────────────────
@@ -583,7 +583,7 @@ public class CustomerDatabase
         Source        = r.IsDBNull(6)  ? "manual" : r.GetString(6),
         TimesArrived  = r.IsDBNull(7)  ? 0   : r.GetInt32(7),
         FirstSeen     = r.IsDBNull(8)  ? DateTime.UtcNow : DateTime.Parse(r.GetString(8)),
-        LastVisit     = r.IsDBNull(9)  ? (DateTime?)null : DateTime.Parse(r.GetString(9)),
+        LastVisit     = r.IsDBNull(9)  ? null : DateTime.Parse(r.GetString(9)),
         IsMember      = !r.IsDBNull(10) && r.GetInt32(10) != 0,
     };
 

@@ -254,13 +254,13 @@ public static class VTrackLauncher
                     notes.Add($"only one monitor ({monitors.Count} seen) — VTrack left where it opened");
                     return 0;
                 }
-                // If this call fails, rr stays zeroed and the centre reads as 0,0.
-                GetWindowRect(hwnd, out var rr);
+                // If this call fails, rect stays zeroed and the centre reads as 0,0.
+                GetWindowRect(hwnd, out var rect);
                 // The monitor is judged by the window's centre, so a window straddling two screens
                 // counts as on the one holding its middle. For example, L=-1920 and R=0 give
                 // cx=-960.
-                var cx = (rr.L + rr.R) / 2;
-                var cy = (rr.T + rr.B) / 2;
+                var cx = (rect.L + rect.R) / 2;
+                var cy = (rect.T + rect.B) / 2;
                 if (chosen.Contains(cx, cy)) return 0;      // it is already on the chosen monitor
 
                 // Restore first, in case it is maximised.
@@ -276,13 +276,13 @@ public static class VTrackLauncher
                 // The pause gives the maximise time to settle before the rectangle is read back to
                 // confirm where the window ended up.
                 Thread.Sleep(500);
-                GetWindowRect(hwnd, out rr);
-                cx = (rr.L + rr.R) / 2;
-                cy = (rr.T + rr.B) / 2;
+                GetWindowRect(hwnd, out rect);
+                cx = (rect.L + rect.R) / 2;
+                cy = (rect.T + rect.B) / 2;
                 var placed = chosen.Contains(cx, cy);
                 notes.Add(placed
                     ? $"moved VTrack to {chosen.Device} ({chosen.Width}x{chosen.Height})"
-                    : $"tried to move VTrack to {chosen.Device} but it is at {rr.L},{rr.T}");
+                    : $"tried to move VTrack to {chosen.Device} but it is at {rect.L},{rect.T}");
                 return 0;
             });
         }
