@@ -91,8 +91,7 @@ public static class ConfigSaveAudit
         string F(string name)
         {
             if (o is null || !o.TryGetPropertyValue(name, out var v)) return "?";
-            var s = v?.ToString() ?? "";
-            return s;
+            return v?.ToString() ?? "";
         }
         // A missing property reads "?" and JSON null reads "", and both count as empty.
         bool Present(string name) => !string.IsNullOrWhiteSpace(F(name)) && F(name) != "?";

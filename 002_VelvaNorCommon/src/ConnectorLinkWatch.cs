@@ -16,7 +16,7 @@ public sealed class ConnectorLinkWatch : IDisposable
   private static readonly TimeSpan Tick = TimeSpan.FromSeconds(10);
 
   private readonly AppConfig _config;
-  private readonly ConnectorLinkPolicy _policy = new(null, null, null, 3);
+  private readonly ConnectorLinkPolicy _policy = new(null, null, null, ConnectorLinkPolicy.DefaultMaxRestarts);
 
   private Timer? _timer;
   /// <summary>

@@ -97,7 +97,7 @@ public sealed class LauncherDiagnostics : IDisposable
         switch ((string?)message["method"])
         {
             case "Runtime.consoleAPICalled":
-                var args = p?["args"]?.AsArray().Select(a => (string?)a?["value"]?.ToString() ?? (string?)a?["description"] ?? "");
+                var args = p?["args"]?.AsArray().Select(a => a?["value"]?.ToString() ?? (string?)a?["description"] ?? "");
                 return $"console.{(string?)p?["type"]}: " + string.Join(" ", args ?? Enumerable.Empty<string>());
             case "Runtime.exceptionThrown":
                 var details = p?["exceptionDetails"];

@@ -98,11 +98,9 @@ public static class SettingsProfile
 
     public static string Export(AppConfig config, string appVersion = "", string sourceBay = "")
     {
-        var all = JsonSerializer.SerializeToNode(config, JsonOptions)?.AsObject()
+        var settings = JsonSerializer.SerializeToNode(config, JsonOptions)?.AsObject()
             ?? throw new InvalidOperationException("Could not serialize settings.");
 
-        // Not a copy: settings is the same node as all, so the removals below change it.
-        var settings = all;
         foreach (string field in NeverCarried)
             settings.Remove(field);
 

@@ -16,7 +16,7 @@ public static class ThemeFonts
     public const string LegacyDefaultFontName = "Segoe UI";
 
     /// <summary>
-    /// Installed Windows font families, via Windows.Media.Fonts — the same API
+    /// Installed Windows font families, via System.Windows.Media.Fonts — the same API
     /// WPF resolves font-family names against, so every name returned here
     /// actually renders.
     ///
