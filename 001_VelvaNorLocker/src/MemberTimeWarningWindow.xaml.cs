@@ -47,10 +47,10 @@ public partial class MemberTimeWarningWindow : Window
             try
             {
                 var hwnd = new WindowInteropHelper(this).Handle;
-                var ex = GetWindowLong(hwnd, GwlExStyle);
+                var style = GetWindowLong(hwnd, GwlExStyle);
                 // TRANSPARENT: clicks pass through; NOACTIVATE+TOOLWINDOW: never
                 // steals focus or appears on the taskbar.
-                SetWindowLong(hwnd, GwlExStyle, ex | WsExNoActivate | WsExTransparent | WsExToolWindow);
+                SetWindowLong(hwnd, GwlExStyle, style | WsExNoActivate | WsExTransparent | WsExToolWindow);
             }
             catch { }
         };

@@ -79,8 +79,8 @@ internal static class PreviewRenderer
             switch (args[i].ToLowerInvariant())
             {
                 case "--config": configPath = Val(ref i); break;
-                case "--width":  width = Size(Val(ref i), "--width", 320, 7680); break;
-                case "--height": height = Size(Val(ref i), "--height", 240, 4320); break;
+                case "--width":  width = ParseSize(Val(ref i), "--width", 320, 7680); break;
+                case "--height": height = ParseSize(Val(ref i), "--height", 240, 4320); break;
                 case "--timing": timing = true; break;
                 default: throw new System.ArgumentException("Unknown preview option '" + args[i] + "'");
             }
@@ -97,7 +97,7 @@ internal static class PreviewRenderer
         return new Request(screens, outPattern, configPath, width, height, timing);
     }
 
-    private static int Size(string v, string name, int min, int max)
+    private static int ParseSize(string v, string name, int min, int max)
     {
         // Invariant culture: "1920" parses, "1920.0" is rejected.
         if (!int.TryParse(v, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var n)
@@ -106,7 +106,7 @@ internal static class PreviewRenderer
         return n;
     }
 
-    /// <summary>Entry point from Program.Main.
+    /// <summary>Entry point from App.OnStartup (--preview).
     /// Returns the process exit code: 0 rendered, 2 error (+ message file).</summary>
     public static int Run(string[] args)
     {
@@ -142,11 +142,11 @@ internal static class PreviewRenderer
                 {
                     // Config order: the --config file, then the shared window's config once a
                     // window screen has rendered, then a fresh load.
-                    var ocfg = cfg ?? preview?.CurrentConfig
+                    var overlayCfg = cfg ?? preview?.CurrentConfig
                                ?? AppConfig.LoadReadable(TimeSpan.FromSeconds(20));
                     // The overlay resolves its palette from the active theme.
-                    ThemeManager.ApplyTheme(Application.Current, ocfg);
-                    RenderOverlay(screen, path, ocfg, req.Width, req.Height);
+                    ThemeManager.ApplyTheme(Application.Current, overlayCfg);
+                    RenderOverlay(screen, path, overlayCfg, req.Width, req.Height);
                 }
                 else
                 {

@@ -14,17 +14,17 @@ public static class ThemeManager
     /// <summary>Sets the brushes and the font in <paramref name="app"/>'s resources.</summary>
     public static void ApplyTheme(Application app, AppConfig cfg)
     {
-        var std = new AppConfig();
+        var defaults = new AppConfig();
         var r = app.Resources;
-        r["BackgroundBrush"] = Brush(cfg.ThemeBackgroundColor, std.ThemeBackgroundColor);
-        r["SurfaceBrush"] = Brush(cfg.ThemeSurfaceColor, std.ThemeSurfaceColor);
-        r["PrimaryBrush"] = Brush(cfg.ThemePrimaryColor, std.ThemePrimaryColor);
-        r["AccentBrush"] = Brush(cfg.ThemeAccentColor, std.ThemeAccentColor);
-        r["TextPrimaryBrush"] = Brush(cfg.ThemeTextPrimaryColor, std.ThemeTextPrimaryColor);
-        r["TextSecondaryBrush"] = Brush(cfg.ThemeTextSecondaryColor, std.ThemeTextSecondaryColor);
-        r["ErrorBrush"] = Brush(cfg.ThemeErrorColor, std.ThemeErrorColor);
-        r["OnPrimaryBrush"] = Brush(TextOn(cfg.ThemePrimaryColor, std.ThemePrimaryColor), LookPresets.WhiteText);
-        r["OnAccentBrush"] = Brush(TextOn(cfg.ThemeAccentColor, std.ThemeAccentColor), LookPresets.WhiteText);
+        r["BackgroundBrush"] = Brush(cfg.ThemeBackgroundColor, defaults.ThemeBackgroundColor);
+        r["SurfaceBrush"] = Brush(cfg.ThemeSurfaceColor, defaults.ThemeSurfaceColor);
+        r["PrimaryBrush"] = Brush(cfg.ThemePrimaryColor, defaults.ThemePrimaryColor);
+        r["AccentBrush"] = Brush(cfg.ThemeAccentColor, defaults.ThemeAccentColor);
+        r["TextPrimaryBrush"] = Brush(cfg.ThemeTextPrimaryColor, defaults.ThemeTextPrimaryColor);
+        r["TextSecondaryBrush"] = Brush(cfg.ThemeTextSecondaryColor, defaults.ThemeTextSecondaryColor);
+        r["ErrorBrush"] = Brush(cfg.ThemeErrorColor, defaults.ThemeErrorColor);
+        r["OnPrimaryBrush"] = Brush(TextOn(cfg.ThemePrimaryColor, defaults.ThemePrimaryColor), LookPresets.WhiteText);
+        r["OnAccentBrush"] = Brush(TextOn(cfg.ThemeAccentColor, defaults.ThemeAccentColor), LookPresets.WhiteText);
 
         // A bundled face is drawn from the embedded file; any other name is looked up among
         // the installed fonts, and WPF falls back when it is not there.
