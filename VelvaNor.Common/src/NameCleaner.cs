@@ -3,44 +3,59 @@ using System.Text.RegularExpressions;
 namespace VelvaNor.Common;
 
 /// <summary>
-/// Strict-mode name cleanup: remove configured greeting words/phrases ("Hi", "Hi there", "Hello")
-/// from a participant's name, whole-word and case-insensitively. Applied at sign-in so the stored,
-/// synced and displayed/logged name is just "Jane Smith" (not "Hi — Jane Smith"). Pure.
+/// Strips admin-configured "discard words" out of a display name.
 /// </summary>
+/// <remarks>
+/// Sim bookings come in from people's real Google/Microsoft accounts, so the booking
+/// title often carries junk words. The admin lists the word(s) to drop ("Gmail",
+/// "Outlook"…); each is removed only as a whole token, so "Name Gmail" → "Name" while
+/// "Gmailer" is left alone. Everything is case-insensitive.
+/// </remarks>
 public static class NameCleaner
 {
-    /// <summary>Parse a comma-separated config value into distinct, non-empty words/phrases.</summary>
+    /// <summary>
+    /// Parses the settings value ("Gmail,Outlook") into a word list. A blank setting
+    /// gives an empty list.
+    /// </summary>
     public static IReadOnlyList<string> ParseWords(string? commaSeparated)
-        => (commaSeparated ?? "")
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+    {
+        // A null setting reads as blank, and repeats differing only in case are kept once, first
+        // spelling wins.
+        return (commaSeparated ?? "")
+            .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
             .Where(w => w.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
+    }
 
     /// <summary>
-    /// Strip each word/phrase as a whole token (case-insensitive), then tidy whitespace and any
-    /// leftover separator punctuation at either end ("Hi - Jane" → "Jane").
+    /// Removes each word (whole-word, case-insensitive), then tidies the leftover spaces
+    /// and trailing separators.
+    /// A null or whitespace-only name comes back as an empty string.
     /// </summary>
     public static string Strip(string? name, IReadOnlyList<string> words)
     {
-        // With nothing to strip, null becomes empty and other names are only trimmed.
-        if (string.IsNullOrWhiteSpace(name) || words.Count == 0) return (name ?? "").Trim();
-        string result = name;
-        foreach (string w in words)
+        // With nothing to remove the name is still trimmed, so output is always trimmed.
+        if (string.IsNullOrWhiteSpace(name) || words.Count == 0)
         {
-            // Whole-token match: the word must be preceded by start/space and followed by end/space,
-            // so "Hi" doesn't eat the "hi" inside "Shirin". Internal spaces in a phrase ("Hi there")
-            // are matched loosely as any whitespace run.
-            string pattern = "(?<!\\S)" + Regex.Escape(w).Replace("\\ ", "\\s+") + "(?!\\S)";
-            // Each match becomes a space so neighbouring words do not fuse; runs are collapsed
-            // below. Words apply in list order, so "Hi" listed before "Hi there" leaves "there"
-            // behind.
+            return (name ?? "").Trim();
+        }
+
+        var result = name;
+        foreach (var word in words)
+        {
+            // Match the word on token boundaries only, so "Gmailer" is left alone.
+            var pattern = @"(?<!\S)" + Regex.Escape(word).Replace(@"\ ", @"\s+") + @"(?!\S)";
+            // Each match becomes a space rather than nothing, so the words either side stay apart;
+            // the later whitespace collapse removes the extras.
             result = Regex.Replace(result, pattern, " ", RegexOptions.IgnoreCase);
         }
-        result = Regex.Replace(result, @"\s+", " ").Trim();
-        // Drop dangling separators left at either end where a greeting was removed ("- Jane" → "Jane").
-        result = result.Trim(',', '-', '–', '—').Trim();
-        // This can be empty when the whole name was greeting words.
-        return result;
+
+        // Separator characters are trimmed only at the ends, then spaces trimmed again, so "Name -
+        // Gmail" ends as "Name"; separators inside the name are kept.
+        return Regex.Replace(result, @"\s+", " ")
+            .Trim()
+            .Trim(',', '-', '–', '—')
+            .Trim();
     }
 }
